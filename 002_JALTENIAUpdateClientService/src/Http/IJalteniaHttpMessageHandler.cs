@@ -1,0 +1,6 @@
+namespace JALTENIA.UpdateClient.Service.Http;
+
+public interface IJalteniaHttpMessageHandler
+{
+  public HttpMessageHandler Instance { get; }
+}

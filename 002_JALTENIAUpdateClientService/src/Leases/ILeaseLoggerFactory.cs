@@ -1,0 +1,8 @@
+using Microsoft.Extensions.Logging;
+
+namespace JALTENIA.UpdateClient.Service.Leases;
+
+public interface ILeaseLoggerFactory
+{
+  ILoggerFactory CreateLoggerFactory(string leaseId);
+}
