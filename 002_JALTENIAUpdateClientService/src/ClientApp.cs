@@ -16,13 +16,7 @@ using Microsoft.Win32;
 using JALTENIA.UpdateClient.Service.Utilities;
 using JALTENIA.UpdateClient.Service.Persistency;
 using JALTENIA.UpdateClient.Service.V1Migration;
-using JALTENIA.UpdateClient.Service.Auth;
-using JALTENIA.UpdateClient.Service.Persistency.Entities;
-using JALTENIA.UpdateClient.Service.Entities;
-using JALTENIA.UpdateClient.Service.Backend.Api;
 using JALTENIA.UpdateClient.Service.Services;
-using JALTENIA.UpdateClient.Service.JALTENIA;
-using JALTENIA.UpdateClient.Service.Backend;
 using System.Runtime.InteropServices;
 using Microsoft.Extensions.Configuration.Memory;
 using Microsoft.Extensions.FileProviders;
@@ -70,50 +64,36 @@ namespace JALTENIA.UpdateClient.Service
         }
 
         /// <summary>
-        /// Exit codes are 1 when v1 migration fails, -1 for an unsupported auth method, and 0 after
-        /// the host stops.
+        /// Exit codes are -1 for an unsupported auth method, else the command's own (1 for a missing or unknown
+        /// command).
         /// </summary>
         public static async Task<int> Main(string[] args)
         {
             CommandLineArguments cmdLine = CommandLineArguments.Parse(args);
             
             ClientSettings settings = new ClientSettings();
-            Migrator? v1Migrator = null;
             IConfiguration configuration;
-            // Migration mode requires -v1to2-apikey and takes its configuration from the migrator.
-            // Args and DisableSelfUpdate keep their defaults.
-            if (cmdLine.TryGetValue("-v1to2-config", out string? v1ConfigPath))
-            {
-                string apiKey = cmdLine.GetRequiredValue<string>("-v1to2-apikey");
+            FileReference? serverConfigFile = cmdLine.TryGetValueAsFilepath("--config");
+            // --config is optional, but if given the file must exist.
+            if (serverConfigFile != null && !serverConfigFile.Exists())
+                throw new FileNotFoundException($"Failed to find config file {serverConfigFile.FullName}");
+            
+            Args = cmdLine;
+            DisableSelfUpdate = cmdLine.Contains("--disable-self-update");
+            bool readInstalledConfig = cmdLine.Contains("--read-installed-config");
 
-                Directory.CreateDirectory(DataDir.FullName);
-                v1Migrator = new Migrator(new FileReference(v1ConfigPath), apiKey, settings, DataDir);
-                if (!v1Migrator.TryMigrateConfig())
-                {
-                    Log.Fatal("Failed to migrate UpdateUtility v1 config");
-                    return 1;
-                }
+            // A first pass finds the data directory; the second adds the client config file in it (or the --config file).
+            string? configuredDataDir = CreateConfig(readInstalledConfig, serverConfigFile)[$"{ClientSettings.SectionName}:DataDir"];
+            if (!string.IsNullOrEmpty(configuredDataDir))
+                s_dataDir = new DirectoryReference(configuredDataDir);
+            s_clientConfigFile = serverConfigFile ?? FileReference.Combine(DataDir, "client.json");
+            s_databaseFile = FileReference.Combine(DataDir, "client.db");
+            DataDir.Directory.Create();
+            configuration = CreateConfig(readInstalledConfig, ClientConfigFile);
 
-                configuration = v1Migrator.Config;
-            }
-            else
-            {
-                DataDir.Directory.Create();
-
-                FileReference? serverConfigFile = cmdLine.TryGetValueAsFilepath("--config");
-                // --config is optional, but if given the file must exist.
-                if (serverConfigFile != null && !serverConfigFile.Exists())
-                    throw new FileNotFoundException($"Failed to find config file {serverConfigFile.FullName}");
-                
-                Args = cmdLine;
-                DisableSelfUpdate = cmdLine.Contains("--disable-self-update");
-                configuration = CreateConfig(cmdLine.Contains("--read-installed-config"), serverConfigFile);
-            }
-
-            // Everything after this point sees only the UpdateClient section, so every key needs
-            // that prefix in every source, e.g. the environment variable UpdateClient__HttpPort.
-            configuration = configuration.GetSection(ClientSettings.SectionName);   
-            configuration.Bind(settings);
+            // Every key of the settings needs the UpdateClient prefix in every source, e.g. the environment variable
+            // UpdateClient__HttpPort.
+            configuration.GetSection(ClientSettings.SectionName).Bind(settings);
 
             // A command-line --log-json overrides the configured value. It must be applied before
             // either logger is built, because the console sink reads it.
@@ -124,101 +104,52 @@ namespace JALTENIA.UpdateClient.Service
                 .WriteTo.Console(settings)
                 .WithJalteniaConfig(settings);
 
-            // A bootstrap logger lets the startup lines below be written before the container
-            // exists. It is replaced once the container is built.
+            // One logger for the whole run; the container's logging and the web host use it too.
             Log.Logger = defaultLoggerConfig.CreateBootstrapLogger(); // First configuration
             Log.Information("Client started, session {SessionId}, version {Version}", ClientApp.SessionId, Version);
             Log.Information("AppDir = {AppDir}", AppDir);
             Log.Information("DataDir = {DataDir}", DataDir);
             Log.Information("Deployment environment = {Environment}", DeploymentEnvironment);
             Log.Information("IsServiceMode = {IsService}", IsServiceMode);
+
+            // Migration mode requires -v1to2-apikey. The V1 files are read from DataDir, and the migrated
+            // client config is read back before the command runs.
+            if (cmdLine.TryGetValue("-v1to2-config", out string? v1ConfigPath))
+            {
+                string apiKey = cmdLine.GetRequiredValue<string>("-v1to2-apikey");
+
+                using Migrator v1Migrator = new Migrator(settings);
+                await v1Migrator.MigrateConfigAsync();
+                await v1Migrator.MigrateDatabaseAsync();
+
+                ((IConfigurationRoot)configuration).Reload();
+                configuration.GetSection(ClientSettings.SectionName).Bind(settings);
+            }
             
             {
-                HostApplicationBuilder builder = new HostApplicationBuilder();
-                builder.Configuration.AddConfiguration(configuration);
-                
-                if(IsServiceMode)
-                    builder.Services.AddWindowsService();
-                
-                builder.Services.AddSerilog(); // Resolves ILogger 
-                builder.Logging.AddSerilog(); // Uses Serilog as default logging provider
+                ServiceCollection services = new ServiceCollection();
+                services.AddSingleton(configuration);
+                services.AddSingleton(settings);
+                services.Configure<ClientSettings>(configuration.GetSection(ClientSettings.SectionName));
+                services.AddLogging(logging => logging.AddSerilog());
 
-                // Options are bound from the section again, so the --log-json override applied to
-                // the local settings object is not visible through IOptions<ClientSettings>.
-                builder.Services.Configure<ClientSettings>(configuration);
-                builder.Services.AddTransient<ClientInfo>();
-                builder.Services.AddTransient<IClientInfo>((x) => x.GetRequiredService<ClientInfo>());
-
-                // The lambda runs at first resolution, and the singleton keeps whichever
-                // Log.Logger is current then for the container's lifetime.
-                builder.Services.AddSingleton((x) => Log.Logger);
-                builder.Services.AddTransient((x) =>
-                {
-                    ILogger<PersistencyDb> logger = x.GetRequiredService<ILogger<PersistencyDb>>();
-                    // Each resolution opens the database and brings it up to date. It blocks on
-                    // Result because registration factories cannot be async.
-                    return PersistencyDb.CreateAndEnsureUpdated(DatabaseFile, logger).Result;
-                });
-
-                builder.Services.AddTransient<JalteniaVersionSource>();
-                builder.Services.AddTransient<JalteniaTrayApp>();
-                // The registered service is whatever CreateAuthProvider returns for the current
-                // settings, not the activated AuthProvider itself.
-                builder.Services.AddCascadingTransient<AuthProvider>((x) =>
-                {
-                    ClientSettings authSettings = x.GetRequiredService<IOptions<ClientSettings>>().Value;
-                    AuthProvider provider = ActivatorUtilities.CreateInstance<AuthProvider>(x);
-                    return provider.CreateAuthProvider(authSettings);
-                });
-                
-                builder.Services.AddTransient<JalteniaCommandHandler>();
-                builder.Services.AddTransient<UpdateServiceSession>();
-
-                // Exactly one hosted service runs: either the v1 migration or the normal updater.
-                if (v1Migrator != null)
-                {
-                    builder.Services.AddSingleton(v1Migrator);
-                    builder.Services.AddHostedService<V1MigratorService>();
-                }
-                else
-                {
-                    builder.Services.AddHostedService<UpdaterService>(); // Used by v2
-                }
-                
-                ServiceProvider container = builder.Services.BuildServiceProvider();
+                using ServiceProvider container = services.BuildServiceProvider();
                 Microsoft.Extensions.Logging.ILogger runtimeLogger = container.GetRequiredService<ILogger<ClientApp>>();
-                
-                Log.Logger = new LoggerConfiguration()
-                    .WriteTo.Console(settings)
-                    .WithJalteniaConfig(settings)
-                    .CreateLogger();
-                
-                runtimeLogger.LogInformation("Client started, session {SessionId}, version {Version}", ClientApp.SessionId, Version);
-                runtimeLogger.LogInformation("AppDir = {AppDir}", AppDir);
-                runtimeLogger.LogInformation("DataDir = {DataDir}", DataDir);
-                runtimeLogger.LogInformation("Deployment environment = {Environment}", DeploymentEnvironment);
-                runtimeLogger.LogInformation("IsServiceMode = {IsService}", IsServiceMode);
 
-                // An unknown auth method exits with -1 before the database is migrated or the host
+                // An unknown auth method exits with -1 before the database is migrated or the command
                 // runs.
                 switch (settings.AuthMethod)
                 {
-                    case AuthMethod.SteamTicket: runtimeLogger.LogInformation("Auth Method = Steam"); break;
-                    case AuthMethod.ClientKey: runtimeLogger.LogInformation("Auth Method = Key"); break;
-                    default: runtimeLogger.LogCritical("Client auth method must be either 'ClientKey' or 'SteamTicket'"); return -1;
+                    case AuthMethod.Anonymous: runtimeLogger.LogInformation("Auth Method = Anonymous"); break;
+                    case AuthMethod.ServiceAccount: runtimeLogger.LogInformation("Auth Method = ServiceAccount"); break;
+                    case AuthMethod.Interactive: runtimeLogger.LogInformation("Auth Method = Interactive"); break;
+                    default: runtimeLogger.LogCritical("Client auth method must be 'Anonymous', 'ServiceAccount' or 'Interactive'"); return -1;
                 }
 
-                // The backup sits beside the database with a .bak extension, e.g. client.db backs
-                // up to client.bak.
-                DatabaseMigrator migrator = new DatabaseMigrator(container.GetRequiredService<PersistencyDb>(), DatabaseFile.ChangeExtension(".bak"));
-                await migrator.Migrate();
-                
-                // This is set only after migration succeeds, so it stays unset if migration
-                // throws.
-                ServiceContainer.Instance = container;
-                
-                await container.RunAsync((cts) => runtimeLogger.LogInformation("Client will listen on {Url}", new Uri($"http://localhost:{settings.HttpPort}")));
-                return 0;
+                // Brings the database up to date before any command uses it.
+                (await PersistencyDb.CreateFromDefaultFileAsync()).Dispose();
+
+                return await CommandDispatcher.RunAsync(container, typeof(ClientApp).Assembly.GetTypes(), cmdLine, runtimeLogger);
             }
         }
         

@@ -1,4 +1,3 @@
-using JALTENIA.UpdateClient.Service.Backend.Api;
 using Klukule.IO;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Options;

@@ -1,4 +1,3 @@
-using JALTENIA.UpdateClient.Service.Backend;
 using System;
 
 namespace JALTENIA.UpdateClient.Service
@@ -38,5 +37,9 @@ namespace JALTENIA.UpdateClient.Service
         public TorvorioThemeVariant ThemeVariant { get; set; }
         public string ServiceKey { get; set; } = null!;
         public string Username { get; set; } = null!;
+        /// <summary>
+        /// Where the V1 migration reads the list of update servers.
+        /// </summary>
+        public Uri V1ServerListUrl { get; set; } = new Uri("https://updates.example/api/v1/Agent/MCP");
     }
 }

@@ -3,7 +3,6 @@ using Klukule.IO;
 using Microsoft.AspNetCore.Diagnostics;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
-using ApiException = JALTENIA.UpdateClient.Service.Backend.Api.ApiException;
 
 namespace JALTENIA.UpdateClient.Service
 {

@@ -33,9 +33,15 @@ namespace JALTENIA.UpdateClient.Service
             );
         }
 
+        /// <summary>
+        /// The service's own log: one file a day in DataDir/Logs.
+        /// </summary>
         public static LoggerConfiguration WithJalteniaConfig(this LoggerConfiguration configuration, ClientSettings settings)
         {
-            return configuration;
+            return configuration.WriteTo.File(
+                Path.Combine(ClientApp.DataDir.FullName, "Logs", "client-.log"),
+                rollingInterval: RollingInterval.Day,
+                outputTemplate: Utilities.JalteniaLogging.OutputTemplate);
         }
     }
 }

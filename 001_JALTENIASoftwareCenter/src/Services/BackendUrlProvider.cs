@@ -1,4 +1,4 @@
-using JALTENIA.UpdateUtility;
+using JALTENIA.UpdateClient.Service;
 using Klukule.IO;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
@@ -17,15 +17,16 @@ namespace JALTENIA.SoftwareCenter.Services
             this.logger = logger;
         }
 
-        public string GetUrl()
+        /// <summary>
+        /// The service's DataDir, or null when it is not set and this is no installed Windows setup.
+        /// </summary>
+        internal static DirectoryReference? FindDataDir(out ClientSettings global)
         {
-            logger.LogInformation("Attempting to get the GUU URL using black magic");
-
             // Passing true always adds the machine registry key on Windows, so DataDir and
             // Installed can come from an installed setup.
             IConfiguration globalConfig = CreateConfig(true, null);
 
-            ClientSettings global = new();
+            global = new();
             globalConfig.GetSection("UpdateClient").Bind(global);
 
             DirectoryReference? dataDir = null;
@@ -46,6 +47,14 @@ namespace JALTENIA.SoftwareCenter.Services
                     }
                 }
             }
+            return dataDir;
+        }
+
+        public string GetUrl()
+        {
+            logger.LogInformation("Attempting to get the GUU URL using black magic");
+
+            DirectoryReference? dataDir = FindDataDir(out ClientSettings global);
 
             // Settings are read twice because the first pass decides where client.json lives; the
             // second pass adds that file, so its HttpPort, like other values, can override what

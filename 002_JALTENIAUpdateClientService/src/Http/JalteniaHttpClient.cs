@@ -2,6 +2,7 @@ using System.Net.Http.Headers;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Text.Json.Serialization.Metadata;
+using Microsoft.Extensions.Options;
 
 namespace JALTENIA.UpdateClient.Service.Http;
 
@@ -43,6 +44,18 @@ public abstract class JalteniaHttpClient : IDisposable
     protected JalteniaHttpClient(HttpClient httpClient)
     {
         _httpClient = httpClient;
+    }
+
+    /// <summary>
+    ///     Create base client whose base URL follows a setting, on the shared message handler
+    /// </summary>
+    /// <param name="messageHandler">Message handler shared by all clients</param>
+    /// <param name="settings">Client settings</param>
+    /// <param name="baseAddress">Picks the base URL from the settings; a change re-creates the client</param>
+    protected JalteniaHttpClient(IJalteniaHttpMessageHandler messageHandler, IOptionsMonitor<ClientSettings> settings, Func<ClientSettings, Uri> baseAddress)
+        : this(new HttpClient(messageHandler.Instance, false) { BaseAddress = baseAddress(settings.CurrentValue) })
+    {
+        settings.OnChange(newSettings => ReCreateHttpClient(messageHandler.Instance, false, baseAddress(newSettings)));
     }
 
     /// <summary>

@@ -145,20 +145,21 @@ internal class LeaseManager : ILeaseManager, IHostedService, IAsyncDisposable
             // output.
             if (leaseInfo.CancellationTokenSource.IsCancellationRequested)
             {
-                leaseInfo.Lease.State = LeaseState.Cancelled;
                 leaseInfo.Lease.Outcome = LeaseOutcome.Failed;
                 leaseInfo.Lease.Output = null;
+                leaseInfo.Lease.State = LeaseState.Cancelled;
             }
             else
             {
                 // A handler returning Cancelled ends the lease as Cancelled with outcome
-                // Cancelled, unlike the branch above.
+                // Cancelled, unlike the branch above. The state is set last: it releases those
+                // waiting for the lease, who then read the outcome and output.
+                leaseInfo.Lease.Outcome = result.Outcome;
+                leaseInfo.Lease.Output = result.Output;
+
                 leaseInfo.Lease.State = result.Outcome == LeaseOutcome.Cancelled
                     ? LeaseState.Cancelled
                     : LeaseState.Completed;
-
-                leaseInfo.Lease.Outcome = result.Outcome;
-                leaseInfo.Lease.Output = result.Output;
             }
         }
 

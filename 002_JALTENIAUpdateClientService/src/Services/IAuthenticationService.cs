@@ -7,6 +7,6 @@ public interface IAuthenticationService
     /// <summary>
     /// Reports failure through the tuple with an optional message instead of throwing.
     /// </summary>
-    Task<(bool success, string? failMessage)> AuthenticateAsync(string username, string password, CancellationToken cancellationToken = default);
+    Task<(bool Success, string Error)> AuthenticateAsync(string username, string password, CancellationToken cancellationToken = default);
     Task LogoutAsync(CancellationToken cancellationToken = default);
 }

@@ -74,10 +74,14 @@ internal class BuildPatchService
 			{
 				_logger.LogError("File {FileName} resolves outside of {TargetDirectory}, skipping", file.FileName, _targetDirectory);
 			}
-			else if (file.IsDeleted && FileReference.Exists(fileRef))
+			else if (file.IsDeleted)
 			{
-				_logger.LogInformation("File {FileName} is marked as deleted, removing", file.FileName);
-				DeleteFileRefChecked(fileRef, _logger);
+				// A deleted file that is already gone needs nothing; it must not be downloaded as a new one.
+				if (FileReference.Exists(fileRef))
+				{
+					_logger.LogInformation("File {FileName} is marked as deleted, removing", file.FileName);
+					DeleteFileRefChecked(fileRef, _logger);
+				}
 			}
 			else if (!FileReference.Exists(fileRef))
 			{
@@ -90,7 +94,7 @@ internal class BuildPatchService
 				var diskFileHash = SHA1.HashData(alreadyExistingFileContent);
 				// A size change means the chunk offsets no longer fit the old file, so the file is
 				// rebuilt in full rather than patched in place.
-				var reallocate = alreadyExistingFileContent.Length != file.FileSize;
+				var reallocate = (ulong)alreadyExistingFileContent.Length != file.FileSize;
 				// The whole file is read into memory to hash it, so memory use grows with the
 				// largest file.
 				var outdated = !diskFileHash.SequenceEqual(BuildPatchUtils.DecodeHexString(file.FileHash));
@@ -149,7 +153,7 @@ internal class BuildPatchService
 			{
 				// Read the raw chunk
 				var rawChunkData = new byte[chunk.Length];
-				checkFileStream.Seek(chunk.Offset, SeekOrigin.Begin);
+				checkFileStream.Seek((long)chunk.Offset, SeekOrigin.Begin);
 				await checkFileStream.ReadAsync(rawChunkData, cancellationToken);
 
 				var rawChunkHash = SHA1.HashData(rawChunkData);
@@ -181,7 +185,7 @@ internal class BuildPatchService
 				// A failed chunk comes back as null, and the write below receives that null.
 				var deserializedChunkData = await DownloadChunkAsync(chunk, logger, cancellationToken);
 
-				fileStream.Seek(chunk.Offset, SeekOrigin.Begin);
+				fileStream.Seek((long)chunk.Offset, SeekOrigin.Begin);
 				await fileStream.WriteAsync(deserializedChunkData, cancellationToken);
 
 				logger.LogInformation("Patched chunk {StartOffset}-{EndOffset} ({Hash}) for file {FileName}", chunk.Offset, chunk.Offset + chunk.Length, chunk.Hash, file.FileName);
@@ -209,7 +213,7 @@ internal class BuildPatchService
 		await using (var fs = FileReference.Open(fileRef, FileMode.Create, FileAccess.Write))
 		{
 			// Pre-allocate file space
-			fs.SetLength(file.FileSize);
+			fs.SetLength((long)file.FileSize);
 		}
 
 		await Parallel.ForEachAsync(file.Chunks, cancellationToken, async (chunk, ct) =>
@@ -219,7 +223,7 @@ internal class BuildPatchService
 			
 			var deserializedChunkData = await DownloadChunkAsync(chunk, logger, cancellationToken);
 
-			fileStream.Seek(chunk.Offset, SeekOrigin.Begin);
+			fileStream.Seek((long)chunk.Offset, SeekOrigin.Begin);
 			await fileStream.WriteAsync(deserializedChunkData, cancellationToken);
 
 			logger.LogInformation("Patched chunk {StartOffset}-{EndOffset} ({Hash}) for file {FileName}", chunk.Offset, chunk.Offset + chunk.Length, chunk.Hash, file.FileName);

@@ -4,7 +4,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
 using Dapper;
-using Generated.Versions.UpdateClient;
 using JALTENIA.UpdateClient.Service.Http;
 using JALTENIA.UpdateClient.Service.Http.Clients;
 using JALTENIA.UpdateClient.Service.Persistency;
@@ -33,9 +32,11 @@ internal class Migrator : IDisposable
     private readonly ILoggerFactory _factory;
     private readonly ILogger _migrationLogger;
     private readonly ILogger<GusHttpClient> _httpClientLogger;
+    private readonly Uri _serverListUrl;
 
-    public Migrator()
+    public Migrator(ClientSettings settings)
     {
+        _serverListUrl = settings.V1ServerListUrl;
         _persistencyProvider = new PersistencyDbProvider();
         _factory = JalteniaLogging.CreateFileLoggerFactory(ClientApp.DataDir, "MigrationReport");
 
@@ -75,7 +76,7 @@ internal class Migrator : IDisposable
 
             // Grab a list of servers from GUS 1.0
             _migrationLogger.LogInformation("--- Querying list of servers");
-            var servers = await GetMcpServersAsync(_migrationLogger);
+            var servers = await GetMcpServersAsync(_serverListUrl, _migrationLogger);
 
             // Without servers there is nothing to fill the cache from. Every product, branch and
             // version lookup in MigrateStateAsync would then fail, so the method stops here.
@@ -433,7 +434,7 @@ internal class Migrator : IDisposable
                 _factory.CreateLogger<ServerPollerService>()
             );
 
-            await pollers[profile.Id].StartAsync();
+            await pollers[profile.Id].StartAsync(CancellationToken.None);
         }
 
         // Tick to fill cache
@@ -445,7 +446,7 @@ internal class Migrator : IDisposable
         // Pollers are stopped and disposed before the HTTP clients they use are disposed.
         foreach (var pair in pollers)
         {
-            await pair.Value.StopAsync();
+            await pair.Value.StopAsync(CancellationToken.None);
             await pair.Value.DisposeAsync();
         }
 
@@ -463,12 +464,12 @@ internal class Migrator : IDisposable
     /// Failures are logged here and rethrown. MigrateDatabaseAsync then logs them a second time in
     /// its own catch.
     /// </summary>
-    private static async Task<McpServerProfile[]> GetMcpServersAsync(ILogger logger)
+    private static async Task<McpServerProfile[]> GetMcpServersAsync(Uri serverListUrl, ILogger logger)
     {
         try
         {
             using var client = new HttpClient();
-            var request = await client.GetAsync(new Uri("https://updates.example/api/v1/Agent/MCP"));
+            var request = await client.GetAsync(serverListUrl);
 
             // A non-success status throws HttpRequestException before any body is read.
             request.EnsureSuccessStatusCode();

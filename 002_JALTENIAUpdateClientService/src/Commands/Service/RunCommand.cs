@@ -1,6 +1,5 @@
 using System.Runtime.Versioning;
 using System.Security.Cryptography.X509Certificates;
-using JALTENIA.UpdateClient.Service.Database;
 using Klukule.IO;
 using Microsoft.AspNetCore.Server.Kestrel.Core;
 using Microsoft.Extensions.Configuration;

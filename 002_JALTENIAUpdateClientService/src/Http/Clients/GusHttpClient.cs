@@ -14,11 +14,10 @@ namespace JALTENIA.UpdateClient.Service.Http.Clients;
 /// base address, so changing it moves every call here.
 /// </summary>
 internal sealed class GusHttpClient(
-    HttpClient httpClient,
     IJalteniaHttpMessageHandler messageHandler,
     IOptionsMonitor<ClientSettings> settings,
     ILogger<GusHttpClient> logger
-) : JalteniaHttpClient(httpClient), IGusHttpClient, IHealthCheck, IDeviceTelemetryService
+) : JalteniaHttpClient(messageHandler, settings, s => s.BackendServerUrl), IGusHttpClient, IHealthCheck, IDeviceTelemetryService
 {
     private readonly IOptionsMonitor<ClientSettings> _settings = settings;
     private readonly ILogger<GusHttpClient> _logger = logger;

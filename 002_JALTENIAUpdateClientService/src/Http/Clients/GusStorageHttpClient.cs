@@ -10,9 +10,9 @@ namespace JALTENIA.UpdateClient.Service.Http.Clients;
 /// probes the status path.
 /// </summary>
 internal sealed class GusStorageHttpClient(
-    HttpClient httpClient,
-    IJalteniaHttpMessageHandler messageHandler)
-    : JalteniaHttpClient(httpClient), IGusStorageHttpClient, IHealthCheck, IBuildPatchSource
+    IJalteniaHttpMessageHandler messageHandler,
+    IOptionsMonitor<ClientSettings> settings)
+    : JalteniaHttpClient(messageHandler, settings, s => s.StorageServerUrl), IGusStorageHttpClient, IHealthCheck, IBuildPatchSource
 {
     public async Task<HealthCheckResult> CheckHealthAsync(HealthCheckContext context,
         CancellationToken cancellationToken = new CancellationToken())

@@ -13,11 +13,10 @@ namespace JALTENIA.UpdateClient.Service.Http.Clients;
 /// every later request from this instance sends it.
 /// </summary>
 internal sealed class UacHttpClient(
-    HttpClient httpClient,
     IJalteniaHttpMessageHandler messageHandler,
     IOptionsMonitor<ClientSettings> settings,
-    ILogger logger
-) : JalteniaHttpClient(httpClient), IUacHttpClient, IHealthCheck
+    ILogger<UacHttpClient> logger
+) : JalteniaHttpClient(messageHandler, settings, s => s.AuthServerUrl), IUacHttpClient, IHealthCheck
 {
     private readonly IOptionsMonitor<ClientSettings> _settings = settings;
     private readonly ILogger _logger = logger;
@@ -132,7 +131,7 @@ internal sealed class UacHttpClient(
     public async Task<HealthCheckResult> CheckHealthAsync(HealthCheckContext context, CancellationToken cancellationToken = default)
     {
         // With local authentication the server is not used, so it is always reported healthy.
-        if (_settings.CurrentValue.AuthMethod == JALTENIAAuthMethod.LOCALES)
+        if (_settings.CurrentValue.AuthMethod == AuthMethod.Anonymous)
         {
             return HealthCheckResult.Healthy();
         }

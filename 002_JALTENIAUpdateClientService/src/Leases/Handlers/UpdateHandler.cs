@@ -2,7 +2,6 @@ using System.Runtime.InteropServices;
 using JALTENIA.UpdateClient.Service.Configuration;
 using JALTENIA.UpdateClient.Service.Http.Clients;
 using JALTENIA.UpdateClient.Service.Http.Clients.DTOs.GUS;
-using JALTENIA.UpdateClient.Service.Http.DTOs;
 using JALTENIA.UpdateClient.Service.Ipc;
 using JALTENIA.UpdateClient.Service.Persistency;
 using JALTENIA.UpdateClient.Service.Services;
@@ -151,7 +150,7 @@ internal class UpdateHandler : LeaseHandler<UpdateRequest>
             {
                 var bps = new BuildPatchService(_logger, BuildPatchServiceMode.Update, installationDirectory, true, manifest, _gusStorageHttpClient, async () =>
                 {
-                    if (message.IsInteractive) return await _promptService.PromptConfirmation("Smazání složky", $"Proces aktualizace provede smazání složky \"{installationDirectory.FullName}\", chcete pokračovat? Odmítnutní neprovede aktualizaci.");
+                    if (message.IsInteractive) return await _promptService.PromptConfirmation("Smazání složky", $"Proces aktualizace provede smazání složky \"{installationDirectory.FullName}\", chcete pokračovat? Odmítnutní neprovede aktualizaci.", true);
                     return true;
                 });
                 bps.ProgressChanged += (progress, total) =>

@@ -1,0 +1,2 @@
+# PostInstall (Nástroj): nastaví spustitelnost tool.sh.
+chmod +x tool.sh

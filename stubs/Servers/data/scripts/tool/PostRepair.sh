@@ -1,0 +1,2 @@
+# PostRepair (Nástroj): nastaví spustitelnost tool.sh.
+chmod +x tool.sh

@@ -1,0 +1,2 @@
+# PostUpdate (Nástroj): nastaví spustitelnost tool.sh.
+chmod +x tool.sh

@@ -1,0 +1,7 @@
+// Plain stand-in for the SpiderEye web-view library (a renderer): a Windows Forms message box.
+namespace SpiderEye;
+
+public static class MessageBox
+{
+    public static void Show(string text, string title) => System.Windows.Forms.MessageBox.Show(text, title);
+}
