@@ -152,6 +152,11 @@ public sealed class ServiceInstance : IAsyncDisposable
     public string Output => _process?.Output ?? "";
 
     /// <summary>
+    /// More environment variables for the service (e.g. ASPNETCORE_ENVIRONMENT).
+    /// </summary>
+    public Dictionary<string, string> ExtraEnvironment { get; } = [];
+
+    /// <summary>
     /// Starts `service run` and waits until it answers.
     /// </summary>
     public async Task<ServiceInstance> StartAsync(params string[] extraArgs)
@@ -204,7 +209,7 @@ public sealed class ServiceInstance : IAsyncDisposable
             File.WriteAllText(file, new JsonObject(Settings.Select(x => KeyValuePair.Create(x.Key, JsonValue.Create(x.Value) as JsonNode))).ToJsonString());
     }
 
-    private Dictionary<string, string> Environment() => new()
+    private Dictionary<string, string> Environment() => new(ExtraEnvironment)
     {
         ["UpdateClient__DataDir"] = DataDir,
         ["HOME"] = HomeDir,
