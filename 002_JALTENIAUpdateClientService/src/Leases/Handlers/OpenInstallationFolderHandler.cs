@@ -45,19 +45,20 @@ internal class OpenInstallationFolderHandler : LeaseHandler<OpenInstallationFold
                 return LeaseResult.Failed;
             }
 
-            // Runs explorer.exe with the folder path as its argument
-            var explorerExePath =
-                FileReference.Combine(DirectoryReference.GetSpecialFolder(Environment.SpecialFolder.Windows),
-                    "explorer.exe");
+            // Runs explorer.exe with the folder path as its argument; elsewhere the freedesktop opener xdg-open
+            var explorerExePath = OperatingSystem.IsWindows()
+                ? FileReference.Combine(DirectoryReference.GetSpecialFolder(Environment.SpecialFolder.Windows),
+                    "explorer.exe").FullName
+                : "xdg-open";
 
             var installationPath = new DirectoryReference(installation.InstallationPath);
-            leaseLogger.LogInformation("Launching {File} with arguments {Arguments}", explorerExePath.FullName,
+            leaseLogger.LogInformation("Launching {File} with arguments {Arguments}", explorerExePath,
                 installationPath.FullName);
             
             // A false return ends the lease as Failed; processId is only used on success.
             if (!ProcessHelper.LaunchProcess(
                     leaseLogger,
-                    explorerExePath.FullName,
+                    explorerExePath,
                     installationPath.FullName,
                     installationPath.FullName,
                     out var processId

@@ -1,2 +1,2 @@
-# PreInstall (Editor): zapíše hodnotu DB_HOST do preinstall.txt v instalační složce.
-echo "DB_HOST=$DB_HOST" > preinstall.txt
+# PreInstall (Editor): běží před stažením, kdy instalace může vyprázdnit složku; hodnotu DB_HOST zapíše do nadřazené složky.
+echo "DB_HOST=$DB_HOST" > "$(dirname "$INSTALLATION_DIR")/editor-preinstall.txt"
