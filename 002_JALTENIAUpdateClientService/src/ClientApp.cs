@@ -113,13 +113,19 @@ namespace JALTENIA.UpdateClient.Service
             Log.Information("IsServiceMode = {IsService}", IsServiceMode);
 
             // Migration mode requires -v1to2-apikey. The V1 files are read from DataDir, and the migrated
-            // client config is read back before the command runs.
+            // client config is read back before the command runs. A failed config migration ends the run (1) before the
+            // database is touched.
             if (cmdLine.TryGetValue("-v1to2-config", out string? v1ConfigPath))
             {
                 string apiKey = cmdLine.GetRequiredValue<string>("-v1to2-apikey");
 
                 using Migrator v1Migrator = new Migrator(settings);
                 await v1Migrator.MigrateConfigAsync();
+                if (!v1Migrator.ConfigMigrated)
+                {
+                    Log.Fatal("Failed to migrate UpdateUtility v1 config");
+                    return 1;
+                }
                 await v1Migrator.MigrateDatabaseAsync();
 
                 ((IConfigurationRoot)configuration).Reload();

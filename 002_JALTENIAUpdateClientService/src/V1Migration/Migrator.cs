@@ -108,6 +108,11 @@ internal class Migrator : IDisposable
         }
     }
 
+    /// <summary>
+    /// True once MigrateConfigAsync has written the new config.
+    /// </summary>
+    public bool ConfigMigrated { get; private set; }
+
     public async Task MigrateConfigAsync()
     {
         var finalReport = new StringBuilder();
@@ -194,6 +199,7 @@ internal class Migrator : IDisposable
 
             _migrationLogger.LogInformation("Migration completed successfully");
             finalReport.AppendLine("[SUCCESS] Config migrated successfully");
+            ConfigMigrated = true;
         }
         catch (Exception exception)
         {

@@ -26,7 +26,8 @@ internal class RunCommand : Command
     public override void Configure(CommandLineArguments arguments, ILogger logger)
     {
         base.Configure(arguments, logger);
-        _args = arguments.GetRawArray();
+        // The host's command-line source rejects the single-dash options of the commands (-v1to2-config=...).
+        _args = arguments.GetRawArray().Where(x => x.StartsWith("--")).ToArray();
     }
 
     public override async Task<int> ExecuteAsync(ILogger logger)
