@@ -64,8 +64,8 @@ namespace JALTENIA.UpdateClient.Service
         }
 
         /// <summary>
-        /// Exit codes are -1 for an unsupported auth method, else the command's own (1 for a missing or unknown
-        /// command).
+        /// Exit codes are 1 when v1 migration fails, -1 for an unsupported auth method, else the command's own (1 for
+        /// a missing or unknown command).
         /// </summary>
         public static async Task<int> Main(string[] args)
         {

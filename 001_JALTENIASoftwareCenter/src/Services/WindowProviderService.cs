@@ -80,11 +80,12 @@ internal class WindowProviderService(BackendUrlProvider provider, ILogger<Window
             // anything is opened at all.
             if (DirectoryReference.GetSpecialFolder(Environment.SpecialFolder.CommonApplicationData) is not null)
             {
-                Process.Start(new ProcessStartInfo()
+                // Elsewhere than on Windows xdg-open opens the folder (Mono cannot start a folder through the shell).
+                Process.Start(OperatingSystem.IsWindows() ? new ProcessStartInfo()
                 {
                     FileName = folder.FullName, // Directory path
                     UseShellExecute = true // Opens in File Explorer
-                });
+                } : new ProcessStartInfo("xdg-open", $"\"{folder.FullName}\""));
             }
         };
 
