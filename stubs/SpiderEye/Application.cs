@@ -1,5 +1,7 @@
 // Plain stand-in for the SpiderEye web-view library (a renderer): the application's message loop and its windows.
 using System.Collections.Generic;
+using System.Linq;
+using System.Windows.Forms;
 
 namespace SpiderEye;
 
@@ -27,7 +29,30 @@ public static class Application
 
     public static void Run() => System.Windows.Forms.Application.Run();
 
-    public static void Exit() => System.Windows.Forms.Application.ExitThread();
+    /// <summary>Message boxes being shown: each runs a loop of its own.</summary>
+    internal static int OpenDialogs { get; set; }
+
+    /// <summary>
+    /// Ends the message loop. Under Mono a quit ends only the innermost loop, so while a message box is shown it is closed
+    /// first and the quit follows once the application's own loop runs again (a timer's tick, unlike an invoke, makes the
+    /// message box's loop see that it was closed).
+    /// </summary>
+    public static void Exit()
+    {
+        if (OpenDialogs == 0)
+        {
+            System.Windows.Forms.Application.ExitThread();
+            return;
+        }
+        System.Windows.Forms.Application.OpenForms.Cast<Form>().Where(form => form.Modal).ToList().ForEach(dialog => dialog.Close());
+        var retry = new Timer { Interval = 10 };
+        retry.Tick += (sender, args) =>
+        {
+            retry.Dispose();
+            Exit();
+        };
+        retry.Start();
+    }
 
     internal static void Opened(Window window)
     {
@@ -39,8 +64,7 @@ public static class Application
 
     internal static void Closed(Window window)
     {
-        _openWindows.Remove(window);
-        if (ExitWithLastWindow && _openWindows.Count == 0)
+        if (_openWindows.Remove(window) && ExitWithLastWindow && _openWindows.Count == 0)
         {
             Exit();
         }

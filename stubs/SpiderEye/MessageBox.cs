@@ -3,5 +3,16 @@ namespace SpiderEye;
 
 public static class MessageBox
 {
-    public static void Show(string text, string title) => System.Windows.Forms.MessageBox.Show(text, title);
+    public static void Show(string text, string title)
+    {
+        Application.OpenDialogs++;
+        try
+        {
+            System.Windows.Forms.MessageBox.Show(text, title);
+        }
+        finally
+        {
+            Application.OpenDialogs--;
+        }
+    }
 }

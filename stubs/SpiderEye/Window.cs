@@ -19,6 +19,7 @@ public class Window : IDisposable
             Application.Closed(this);
             Closed?.Invoke(this, EventArgs.Empty);
         };
+        _form.Disposed += (sender, args) => Application.Closed(this);
     }
 
     public event EventHandler? Closed;
