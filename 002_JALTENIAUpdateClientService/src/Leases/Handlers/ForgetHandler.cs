@@ -38,12 +38,7 @@ internal class ForgetHandler : LeaseHandler<ForgetRequest>
                 return LeaseResult.Failed;
             }
 
-            foreach (var row in await db.GetInstallationPersistencyAsync(installation.Id))
-            {
-                await db.DeleteInstallationPersistencyAsync(row.Id);
-            }
-
-            await db.DeleteInstallationAsync(installation.Id);
+            await DeleteRecordAsync(db, installation.Id);
 
             logger.LogInformation("Installation record {Id} at {InstallationPath} forgotten", installation.Id, installation.InstallationPath);
 
@@ -56,6 +51,19 @@ internal class ForgetHandler : LeaseHandler<ForgetRequest>
             logger.LogError(ex, "Uncaught exception");
             throw;
         }
+    }
+
+    /// <summary>
+    /// Deletes the installation record and its configuration rows; uninstall ends with this too.
+    /// </summary>
+    public static async Task DeleteRecordAsync(IPersistencyDb db, int installationId)
+    {
+        foreach (var row in await db.GetInstallationPersistencyAsync(installationId))
+        {
+            await db.DeleteInstallationPersistencyAsync(row.Id);
+        }
+
+        await db.DeleteInstallationAsync(installationId);
     }
 }
 

@@ -117,12 +117,7 @@ internal class UninstallHandler : LeaseHandler<UninstallRequest>
                 logger.LogError("Telemetry reporting failed - see global log for details");
             }
 
-            foreach (var row in await db.GetInstallationPersistencyAsync(installation.Id))
-            {
-                await db.DeleteInstallationPersistencyAsync(row.Id);
-            }
-
-            await db.DeleteInstallationAsync(installation.Id);
+            await ForgetHandler.DeleteRecordAsync(db, installation.Id);
 
             logger.LogInformation("Installation record with id {InstallationId} removed", installation.Id);
 
