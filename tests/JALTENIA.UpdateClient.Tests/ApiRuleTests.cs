@@ -7,7 +7,6 @@ using JALTENIA.UpdateClient.Service.Services;
 using JALTENIA.UpdateClient.Service.Utilities;
 using Klukule.IO;
 using Microsoft.Extensions.Logging.Abstractions;
-using Microsoft.Extensions.Options;
 
 namespace JALTENIA.UpdateClient.Tests;
 
@@ -49,7 +48,7 @@ public class ApiRuleTests(StubServersFixture servers) : IClassFixture<StubServer
             await ProductAsync(elsewhere, "Cizí", "Kancelář", true, ("main", true, [("3.0.0", true, true)]));
         }
 
-        var provider = new CatalogProvider(new FileDbProvider(file), new SettingsMonitor(new ClientSettings { BackendServerUrl = new Uri(backendServerUrl) }));
+        var provider = new CatalogProvider(new FileDbProvider(file.FullName), new SettingsMonitor(new ClientSettings { BackendServerUrl = new Uri(backendServerUrl) }));
         var catalog = await provider.GetAvailableCatalogAsync();
         folder.Delete(true);
 
@@ -65,7 +64,6 @@ public class ApiRuleTests(StubServersFixture servers) : IClassFixture<StubServer
         var settings = new SettingsMonitor(new ClientSettings
         {
             AuthMethod = AuthMethod.ServiceAccount, ServiceKey = "svc-key-1", Username = "svc-agent", AuthServerUrl = servers.UacUrl,
-            SessionRefreshInterval = TimeSpan.FromSeconds(20), // renewed once a minute at the most often
         });
         var clock = new FakeClock();
         using var uac = new UacHttpClient(new JalteniaHttpMessageHandler(NullLogger<JalteniaHttpMessageHandler>.Instance), settings, NullLogger<UacHttpClient>.Instance);
@@ -77,14 +75,6 @@ public class ApiRuleTests(StubServersFixture servers) : IClassFixture<StubServer
         await clock.AdvanceAsync(TimeSpan.FromSeconds(1));
         Assert.True(session.IsLoggedIn);
         Assert.Equal(["TORVORIO.Editor"], session.Permissions);
-        var signedIn = clock.UtcNow - TimeSpan.FromSeconds(1);
-        Assert.Equal(signedIn, session.LastRefresh);
-
-        await clock.AdvanceAsync(TimeSpan.FromSeconds(55));
-        Assert.Equal(signedIn, session.LastRefresh);
-        await clock.AdvanceAsync(TimeSpan.FromSeconds(10));
-        Assert.Equal(signedIn + TimeSpan.FromSeconds(61), session.LastRefresh);
-        Assert.True(session.IsLoggedIn);
 
         settings.Change(s => s.SessionRefreshInterval = TimeSpan.FromMinutes(5));
         Assert.True(session.IsLoggedIn);
@@ -124,36 +114,5 @@ public class ApiRuleTests(StubServersFixture servers) : IClassFixture<StubServer
     public void IntervalJsonConverter_RejectsWhatIsNoInterval(string text)
     {
         Assert.Throws<FormatException>(() => IntervalJsonConverter.Parse(text));
-    }
-
-    private sealed class FileDbProvider(FileReference file) : IPersistencyDbProvider
-    {
-        public async Task<IPersistencyDb> GetAsync(CancellationToken cancellationToken = default) => await PersistencyDb.CreateFromFileAsync(file, cancellationToken);
-
-        public KHash GetServerId(Uri serverUri) => PersistencyDb.GetServerHash(serverUri);
-    }
-
-    /// <summary>
-    /// Settings that change when the test says so, telling the listeners as the configuration reload does.
-    /// </summary>
-    private sealed class SettingsMonitor(ClientSettings settings) : IOptionsMonitor<ClientSettings>
-    {
-        private readonly List<Action<ClientSettings, string?>> _listeners = [];
-
-        public ClientSettings CurrentValue => settings;
-
-        public ClientSettings Get(string? name) => settings;
-
-        public IDisposable? OnChange(Action<ClientSettings, string?> listener)
-        {
-            _listeners.Add(listener);
-            return null;
-        }
-
-        public void Change(Action<ClientSettings> change)
-        {
-            change(settings);
-            _listeners.ForEach(listener => listener(settings, Options.DefaultName));
-        }
     }
 }

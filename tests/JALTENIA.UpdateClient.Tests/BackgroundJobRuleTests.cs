@@ -10,7 +10,6 @@ using JALTENIA.UpdateClient.Service.Services;
 using Klukule.IO;
 using Microsoft.Extensions.Diagnostics.HealthChecks;
 using Microsoft.Extensions.Logging.Abstractions;
-using Microsoft.Extensions.Options;
 
 namespace JALTENIA.UpdateClient.Tests;
 
@@ -27,7 +26,7 @@ public sealed class BackgroundJobRuleTests : IDisposable
     {
         var gus = new FakeGus { Listing = Listing(dropped: false) };
         var db = new FileDbProvider(_dbFile);
-        await using var poller = new ServerPollerService(gus, db, Monitor(new ClientSettings { BackendServerUrl = new("http://gus.test/") }),
+        await using var poller = new ServerPollerService(gus, db, new SettingsMonitor(new ClientSettings { BackendServerUrl = new("http://gus.test/") }),
             _clock, NullLogger<ServerPollerService>.Instance);
         await poller.StartAsync(default);
         await _clock.AdvanceAsync(TimeSpan.Zero);
@@ -62,7 +61,7 @@ public sealed class BackgroundJobRuleTests : IDisposable
 
         var leases = new FakeLeaseManager();
         var settings = new ClientSettings { BackendServerUrl = new("http://gus.test/"), SelfUpdateCheckInterval = TimeSpan.Zero, AutoInstallUpdates = false };
-        await using var service = new AutoUpdateService(Monitor(settings), _clock, NullLogger<AutoUpdateService>.Instance, db, leases, null!);
+        await using var service = new AutoUpdateService(new SettingsMonitor(settings), _clock, NullLogger<AutoUpdateService>.Instance, db, leases, null!);
         await service.StartAsync(default);
         await _clock.AdvanceAsync(TimeSpan.FromSeconds(1));
 
@@ -76,7 +75,7 @@ public sealed class BackgroundJobRuleTests : IDisposable
     {
         var uac = new FakeUac();
         var settings = new ClientSettings { AuthMethod = AuthMethod.ServiceAccount, ServiceKey = "k", Username = "svc", SessionRefreshInterval = TimeSpan.Parse(interval) };
-        await using var auth = new AuthenticationService(Monitor(settings), _clock, NullLogger<AuthenticationService>.Instance, uac);
+        await using var auth = new AuthenticationService(new SettingsMonitor(settings), _clock, NullLogger<AuthenticationService>.Instance, uac);
         await auth.StartAsync(default);
         await _clock.AdvanceAsync(TimeSpan.Zero);
         Assert.Equal((1, 0), (uac.Logins, uac.Renewals));
@@ -143,21 +142,6 @@ public sealed class BackgroundJobRuleTests : IDisposable
         stable.Wizard.RemoveAt(1);
         stable.Wizard[0].Entries.RemoveAt(1);
         return new ProductListingDto { Products = [editor] };
-    }
-
-    private static IOptionsMonitor<ClientSettings> Monitor(ClientSettings settings) => new FixedOptions(settings);
-
-    private sealed class FixedOptions(ClientSettings settings) : IOptionsMonitor<ClientSettings>
-    {
-        public ClientSettings CurrentValue => settings;
-        public ClientSettings Get(string? name) => settings;
-        public IDisposable? OnChange(Action<ClientSettings, string?> listener) => null;
-    }
-
-    private sealed class FileDbProvider(string file) : IPersistencyDbProvider
-    {
-        public async Task<IPersistencyDb> GetAsync(CancellationToken cancellationToken = default) => await PersistencyDb.CreateFromFileAsync(new FileReference(file), cancellationToken);
-        public KHash GetServerId(Uri serverUri) => PersistencyDb.GetServerHash(serverUri);
     }
 
     private sealed class FakeLeaseManager : ILeaseManager
