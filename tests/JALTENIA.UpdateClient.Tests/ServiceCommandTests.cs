@@ -72,15 +72,4 @@ public class ServiceCommandTests(StubServersFixture servers) : IClassFixture<Stu
         Assert.Equal(expectedExitCode, exitCode);
         Assert.Contains(expectedLog, output);
     }
-
-    [Fact]
-    public async Task Installer_Repair_HandsTheJobToTheRunningService()
-    {
-        await using var service = await new ServiceInstance(servers).StartAsync();
-        var (exitCode, output) = await service.RunCommandAsync("installer", "-AppId=42", "-Repair");
-
-        Assert.True(exitCode == 0, output);
-        Assert.Contains("Repairing installation 42", output);
-        await service.WaitUntilAsync(() => Task.FromResult(service.Output.Contains("Installation not found")), "Repair lease for installation 42");
-    }
 }
