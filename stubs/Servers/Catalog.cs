@@ -99,13 +99,13 @@ public sealed class Catalog
         return catalog;
     }
 
-    /// <summary>Products as the agent lists them: branches without a version and products without such a branch are left out.</summary>
+    /// <summary>Every product of the data with its branches, versions (the last one latest) and wizards.</summary>
     public ProductListingDto GetProductListing()
     {
         var listing = new ProductListingDto();
         foreach (var product in Data.Products)
         {
-            var branches = product.Branches.Where(b => b.Versions.Count > 0).Select(b => new BranchEntryDto
+            var branches = product.Branches.Select(b => new BranchEntryDto
             {
                 BranchId = b.BranchId,
                 BranchName = b.BranchName,
@@ -118,10 +118,6 @@ public sealed class Catalog
                     IsLatest = v == b.Versions[^1],
                 }).ToList(),
             }).ToList();
-            if (branches.Count == 0)
-            {
-                continue;
-            }
 
             listing.Products.Add(new ProductEntryDto
             {

@@ -20,8 +20,8 @@ public class BackgroundJobTests(StubServersFixture servers) : IClassFixture<Stub
 
         // The same stand-in under another host name is another server to the cache: its products get rows of their own.
         await PutOptionAsync(service, "String", "UpdateClient:BackendServerUrl", $"http://localhost:{servers.GusUrl.Port}/");
-        await service.WaitUntilAsync(async () => (await AvailableProductIdsAsync(service)).SequenceEqual([3, 4]), "Poll of the new server");
-        Assert.Equal(["Editor", "Nástroj", "Editor", "Nástroj"], ServiceDb.Query(service, "SELECT productName FROM Products"));
+        await service.WaitUntilAsync(async () => (await AvailableProductIdsAsync(service)).SequenceEqual([4, 5]), "Poll of the new server");
+        Assert.Equal(["Editor", "Nástroj", "Prohlížeč", "Editor", "Nástroj", "Prohlížeč"], ServiceDb.Query(service, "SELECT productName FROM Products"));
         Assert.Equal(["config/settings.json", "editor.ini", "config/settings.json", "editor.ini"], ServiceDb.Query(service, "SELECT fileName FROM Wizards"));
         Assert.Equal(8, ServiceDb.Query(service, "SELECT key FROM WizardFields").Count);
     }
