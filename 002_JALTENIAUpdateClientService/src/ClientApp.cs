@@ -105,7 +105,7 @@ namespace JALTENIA.UpdateClient.Service
                 .WithJalteniaConfig(settings);
 
             // One logger for the whole run; the container's logging and the web host use it too.
-            Log.Logger = defaultLoggerConfig.CreateBootstrapLogger(); // First configuration
+            Log.Logger = defaultLoggerConfig.CreateBootstrapLogger();
             Log.Information("Client started, session {SessionId}, version {Version}", ClientApp.SessionId, Version);
             Log.Information("AppDir = {AppDir}", AppDir);
             Log.Information("DataDir = {DataDir}", DataDir);
@@ -142,8 +142,8 @@ namespace JALTENIA.UpdateClient.Service
                 using ServiceProvider container = services.BuildServiceProvider();
                 Microsoft.Extensions.Logging.ILogger runtimeLogger = container.GetRequiredService<ILogger<ClientApp>>();
 
-                // An unknown auth method exits with -1 before the database is migrated or the command
-                // runs.
+                // An unknown auth method exits with -1 before the database schema is updated or the
+                // command runs; in migration mode the V1 data is written before this check.
                 switch (settings.AuthMethod)
                 {
                     case AuthMethod.Anonymous: runtimeLogger.LogInformation("Auth Method = Anonymous"); break;

@@ -14,7 +14,7 @@ namespace JALTENIA.UpdateClient.Service
         public int HttpPort { get; set; } = 5154;
         public bool ListenLocalhostOnly { get; set; } = true;
         /// <summary>
-        /// Defaults to the enum's zero value; Main exits unless this is ClientKey or SteamTicket.
+        /// Defaults to the enum's zero value; Main exits unless this is Anonymous, ServiceAccount or Interactive.
         /// </summary>
         public AuthMethod AuthMethod { get; set; }
         public Uri BackendServerUrl { get; set; } = null!;

@@ -150,7 +150,7 @@ public sealed class FileReference : IEquatable<FileReference>
     {
         if (from == to)
             return;
-        if (overwrite && File.Exists(to.FullName))
+        if (overwrite && File.Exists(from.FullName) && File.Exists(to.FullName))
             File.Delete(to.FullName);
         File.Move(from.FullName, to.FullName);
     }

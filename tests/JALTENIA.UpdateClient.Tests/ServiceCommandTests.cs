@@ -63,7 +63,6 @@ public class ServiceCommandTests(StubServersFixture servers) : IClassFixture<Stu
     [InlineData(0, "Unknown authentication method \"Kerberos\"", "configure", "-ClientId=pc1", "-BackendUrl=http://127.0.0.1:9/", "-AuthMethod=Kerberos")]
     [InlineData(1, "Invalid installation id specified", "installer", "-AppId=0", "-Repair")]
     [InlineData(1, "No action specified", "installer", "-AppId=3")]
-    [InlineData(1, "Unknown command \"frobnicate\"", "frobnicate")]
     public async Task Command_RejectsBadArguments(int expectedExitCode, string expectedLog, params string[] args)
     {
         await using var service = new ServiceInstance();

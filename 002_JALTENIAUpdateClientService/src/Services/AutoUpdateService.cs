@@ -149,7 +149,7 @@ internal class AutoUpdateService : IHostedService, IAsyncDisposable
             // even if options change midway.
             var doInstall = _options.CurrentValue.AutoInstallUpdates;
             var serverId = _persistencyProvider.GetServerId(_options.CurrentValue.BackendServerUrl);
-            var db = await _persistencyProvider.GetAsync(cancellationToken);
+            using var db = await _persistencyProvider.GetAsync(cancellationToken);
 
             var currentProducts = (await db.GetProductsAsync(serverId)).ToList();
             var installations = await db.GetInstallationsAsync();

@@ -59,9 +59,7 @@ internal class CheckUpdatesHandler : LeaseHandler<CheckUpdatesRequest>
             VersionRow? latestVersion = null;
             if (response.UpdateAvailable)
             {
-#pragma warning disable CS0618 // the lookup by version name is the one this cache has
-                latestVersion = await db.GetVersionByServerIdAsync(branch.Id, response.UpdateVersion);
-#pragma warning restore CS0618
+                latestVersion = (await db.GetVersionsAsync(branch.Id)).FirstOrDefault(v => v.VersionName == response.UpdateVersion);
 
                 if (latestVersion == null)
                 {

@@ -73,8 +73,8 @@ internal class SelfUpdateHandler : LeaseHandler<SelfUpdateRequest>
         }
         catch (Exception ex)
         {
-            logger.LogError(ex, "Self-update failed");
-            return LeaseResult.Failed;
+            logger.LogError(ex, "Uncaught exception");
+            throw;
         }
     }
 }
