@@ -103,10 +103,11 @@ public class SoftwareCenterTests
     }
 
     [Theory]
-    [InlineData(HttpStatusCode.OK, "Nahráno 3 souborů logů")]
-    [InlineData(HttpStatusCode.InternalServerError, "Server logy nepřijal")]
-    [InlineData(null, "Nahrání logů selhalo")]
-    public void NahratLogy_ShowsWhatTheServiceAnswered(HttpStatusCode? status, string shown)
+    [InlineData(HttpStatusCode.OK, "Nahráno 3 souborů logů", false)]
+    [InlineData(HttpStatusCode.InternalServerError, "Server logy nepřijal", false)]
+    [InlineData(null, "Nahrání logů selhalo", false)]
+    [InlineData(null, "Nahrání logů selhalo", true)] // without the service's appsettings.json its address cannot be read
+    public async Task NahratLogy_ShowsWhatTheServiceAnswered(HttpStatusCode? status, string shown, bool withoutSettings)
     {
         var port = FreePort();
         using var service = new HttpListener();
@@ -117,10 +118,16 @@ public class SoftwareCenterTests
             _ = AnswerUploadAsync(service, status.Value, shown);
         }
         using var app = new RunningApp($$$"""{"UpdateClient":{"HttpPort":{{{port}}}}}""", "--tray");
+        if (withoutSettings)
+        {
+            File.Delete(Path.Combine(app.Root, "appsettings.json"));
+        }
 
+        // The box may already be shown within the click, which then returns once the box is closed.
+        var message = Task.Run(app.CloseMessageBox);
         app.Click("Nahrát logy");
 
-        Assert.Equal(shown, app.CloseMessageBox());
+        Assert.Equal(shown, await message);
     }
 
     /// <summary>Answers the upload as the service does: a text on success, else a LogEvent.</summary>

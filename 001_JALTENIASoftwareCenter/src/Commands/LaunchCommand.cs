@@ -17,12 +17,12 @@ internal class LaunchCommand(IServiceProvider serviceProvider, WindowProviderSer
             // Hosted services are started, stopped and disposed here by hand rather than by a
             // host.
             var services = serviceProvider.GetServices<IHostedService>().ToList();
-            // The returned task is not awaited, so startup continues while services are still
-            // starting.
+            // Startup waits until every service has started, so a failed start reaches the catch
+            // below.
             Parallel.ForEachAsync(services, async (service, ct) =>
             {
                 await service.StartAsync(CancellationToken.None);
-            });
+            }).GetAwaiter().GetResult();
 
             SpiderEye.Application.AddGlobalHandler(serviceProvider.GetRequiredService<BackendUrlProvider>());
             windowProvider.RegisterTrayIcon();
@@ -38,12 +38,12 @@ internal class LaunchCommand(IServiceProvider serviceProvider, WindowProviderSer
             {
                 SpiderEye.Application.Run();
             }
-            // Runs only after Run returns; as with start, stop and dispose are not awaited, and
-            // ExecuteAsync can return while they are still running.
+            // Runs only after Run returns; every service has stopped before any is disposed, and
+            // all are disposed before ExecuteAsync returns.
             Parallel.ForEachAsync(services, async (service, ct) =>
             {
                 await service.StopAsync(CancellationToken.None);
-            });
+            }).GetAwaiter().GetResult();
             Parallel.ForEachAsync(services, async (service, ct) =>
             {
                 if (service is IAsyncDisposable asyncDisposable)
@@ -55,7 +55,7 @@ internal class LaunchCommand(IServiceProvider serviceProvider, WindowProviderSer
                 {
                     disposable.Dispose();
                 }
-            });
+            }).GetAwaiter().GetResult();
             return Task.FromResult(0);
         }
         catch(Exception ex)

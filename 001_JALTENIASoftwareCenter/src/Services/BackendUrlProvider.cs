@@ -96,7 +96,7 @@ namespace JALTENIA.SoftwareCenter.Services
 
             if (serverConfigFile != null)
             {
-                builder.AddJsonFile(serverConfigFile.FullName, optional: true, reloadOnChange: true);
+                builder.AddJsonFile(serverConfigFile.FullName, optional: true, reloadOnChange: false);
             }
             builder
                 .AddEnvironmentVariables();

@@ -106,12 +106,12 @@ internal class WindowProviderService(BackendUrlProvider provider, ILogger<Window
                 logger.LogError(ex, "Failed to show toast notification");
             }
 
-            // The upload path is absolute, so it replaces any path part of the backend URL and
-            // only scheme, host and port are kept.
-            var baseUri = new Uri(provider.GetUrl());
             using var client = new HttpClient();
             try
             {
+                // The upload path is absolute, so it replaces any path part of the backend URL and
+                // only scheme, host and port are kept.
+                var baseUri = new Uri(provider.GetUrl());
                 var result = await client.GetAsync(new Uri(baseUri, "/api/v1/logs/upload"));
                 if (result.IsSuccessStatusCode)
                 {
