@@ -224,9 +224,10 @@ public class ApiJobTests(StubServersFixture servers) : IClassFixture<StubServers
     {
         await using var service = await new ServiceInstance(servers).StartAsync();
 
-        var unhandled = await PutOptionAsync(service, "TimeSpan", "DataPollingInterval", "brzy");
+        var unhandled = await service.Client.PostAsync("api/v1/lease/echo", JsonContent("""{"message":5}"""));
         Assert.Equal(HttpStatusCode.InternalServerError, unhandled.StatusCode);
-        Assert.Equal("Unhandled exception: Invalid interval \"brzy\"", LogEvent.Read(await unhandled.Content.ReadAsByteArrayAsync()).Message);
+        Assert.StartsWith("Unhandled exception: The JSON value could not be converted to System.String. Path: $.message",
+            LogEvent.Read(await unhandled.Content.ReadAsByteArrayAsync()).Message);
 
         var structured = await service.Client.PostAsync("api/v1/lease/no-such-kind", JsonContent("{}"));
         Assert.Equal(HttpStatusCode.NotFound, structured.StatusCode);

@@ -33,12 +33,28 @@ public sealed class BuildPatchRuleTests : IDisposable
         Assert.Equal([file.Chunks[1].Hash], _source.Requested);
     }
 
-    [Theory]
-    [InlineData(true)] // the stored bytes do not match the checksum
-    [InlineData(false)] // the stored bytes pass the checksum but hold other content than the hash names
-    public async Task WrongChunk_IsNotWritten(bool wrongChecksum)
+    [Fact]
+    public async Task DeletedFile_AlreadyGone_IsNotDownloaded()
     {
-        WriteTarget("lib/data.txt", DataTxt("1.0.0"));
+        var file = Entry("obsolete.txt", "zastaralé"u8.ToArray());
+        file.IsDeleted = true;
+
+        Assert.True(await RunAsync(file));
+
+        Assert.False(File.Exists(Path.Combine(Target, "obsolete.txt")));
+        Assert.Empty(_source.Requested);
+    }
+
+    [Theory]
+    [InlineData(true, true)] // the stored bytes do not match the checksum
+    [InlineData(false, true)] // the stored bytes pass the checksum but hold other content than the hash names
+    [InlineData(true, false)] // a missing file, downloaded whole
+    public async Task WrongChunk_IsNotWritten_AndFailsThePatch(bool wrongChecksum, bool existing)
+    {
+        if (existing)
+        {
+            WriteTarget("lib/data.txt", DataTxt("1.0.0"));
+        }
         var file = Entry("lib/data.txt", DataTxt("1.1.0"));
         var chunk = file.Chunks[1];
         if (wrongChecksum)
@@ -51,9 +67,12 @@ public sealed class BuildPatchRuleTests : IDisposable
             chunk.Checksum = CryptoHelper.AdlerHash(_source.Chunks[chunk.Hash]);
         }
 
-        await RunAsync(file);
+        await Assert.ThrowsAsync<InvalidDataException>(() => RunAsync(file));
 
-        Assert.Equal(DataTxt("1.0.0"), File.ReadAllBytes(Path.Combine(Target, "lib/data.txt")));
+        if (existing)
+        {
+            Assert.Equal(DataTxt("1.0.0"), File.ReadAllBytes(Path.Combine(Target, "lib/data.txt")));
+        }
     }
 
     [Theory]

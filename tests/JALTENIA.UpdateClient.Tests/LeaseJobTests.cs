@@ -200,6 +200,7 @@ public class LeaseJobTests(LeaseServiceFixture f) : IClassFixture<LeaseServiceFi
         ReplaceByFolder(Path.Combine(dir, "readme.txt"));
         Assert.Equal(HttpStatusCode.InternalServerError, (await PostLeaseAsync("repair", new RepairRequest { InstallationId = id })).StatusCode);
         Assert.True((await InstalledAsync(id))!.HasRepairFailed);
+        Assert.Equal(1, (await Service.RunCommandAsync("installer", $"-AppId={id}", "-Repair")).ExitCode);
         Directory.Delete(Path.Combine(dir, "readme.txt"));
 
         var (exitCode, output) = await Service.RunCommandAsync("installer", $"-AppId={id}", "-Repair");
@@ -424,7 +425,8 @@ public class LeaseJobTests(LeaseServiceFixture f) : IClassFixture<LeaseServiceFi
 }
 
 /// <summary>
-/// The lease manager's rule: two leases with one id never run at once, while other ids run beside them.
+/// The lease manager's rules: two leases with one id never run at once, while other ids run beside them; stopping cancels
+/// what runs.
 /// </summary>
 public class LeaseManagerRuleTests
 {
@@ -457,6 +459,21 @@ public class LeaseManagerRuleTests
         Assert.Equal(("2", 1), (((EchoResult)second.Output!).Message, handler.MostAtOnce["a"]));
     }
 
+    [Fact]
+    public async Task Stopping_CancelsTheActiveLeases()
+    {
+        var clock = new FakeClock();
+        await using var manager = new LeaseManager(null!, clock, NullLogger<LeaseManager>.Instance, [new HeldEchoHandler()]);
+        await manager.StartAsync(CancellationToken.None);
+        Lease lease = new() { Id = "a", Payload = new EchoRequest { Message = "1" } };
+        manager.AddLease(lease);
+        await clock.AdvanceAsync(TimeSpan.FromSeconds(1));
+
+        await manager.StopAsync(CancellationToken.None);
+
+        Assert.Equal(LeaseState.Cancelled, lease.State);
+    }
+
     /// <summary>
     /// Answers an echo once the test releases its message, noting how many leases of each id ran at once.
     /// </summary>
@@ -473,7 +490,7 @@ public class LeaseManagerRuleTests
         {
             var running = _running.AddOrUpdate(leaseId, 1, (_, n) => n + 1);
             MostAtOnce.AddOrUpdate(leaseId, running, (_, n) => Math.Max(n, running));
-            await _releases.GetOrAdd(message.Message, _ => new()).Task;
+            await _releases.GetOrAdd(message.Message, _ => new()).Task.WaitAsync(cancellationToken);
             _running.AddOrUpdate(leaseId, 0, (_, n) => n - 1);
             return new LeaseResult(new EchoResult { Message = message.Message });
         }

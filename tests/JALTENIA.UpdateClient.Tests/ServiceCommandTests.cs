@@ -56,11 +56,17 @@ public class ServiceCommandTests(StubServersFixture servers) : IClassFixture<Stu
         var options = await service.Client.GetFromJsonAsync<JsonObject>("api/v1/options");
         Assert.Equal("pc1", (string?)options!["UpdateClient:ClientAlias"]);
         Assert.Equal("svc-agent", (string?)options["UpdateClient:Username"]);
+
+        // Configured again with the default method, nothing of the service account is left.
+        (exitCode, output) = await service.RunCommandAsync("configure", "-ClientId=pc1", $"-BackendUrl={servers.GusUrl}");
+        Assert.True(exitCode == 0, output);
+        config = JsonNode.Parse(File.ReadAllText(Path.Combine(service.DataDir, "client.json")))!;
+        Assert.Equal(("Anonymous", null, null), ((string?)config["UpdateClient:AuthMethod"], config["UpdateClient:ServiceKey"], config["UpdateClient:Username"]));
     }
 
     [Theory]
     [InlineData(1, "Missing required argument -BackendUrl=", "configure", "-ClientId=pc1")]
-    [InlineData(0, "Unknown authentication method \"Kerberos\"", "configure", "-ClientId=pc1", "-BackendUrl=http://127.0.0.1:9/", "-AuthMethod=Kerberos")]
+    [InlineData(1, "Unknown authentication method \"Kerberos\"", "configure", "-ClientId=pc1", "-BackendUrl=http://127.0.0.1:9/", "-AuthMethod=Kerberos")]
     [InlineData(1, "Invalid installation id specified", "installer", "-AppId=0", "-Repair")]
     [InlineData(1, "No action specified", "installer", "-AppId=3")]
     public async Task Command_RejectsBadArguments(int expectedExitCode, string expectedLog, params string[] args)

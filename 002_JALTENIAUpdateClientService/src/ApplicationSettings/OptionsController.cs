@@ -62,12 +62,19 @@ public class OptionsController : JalteniaControllerBase
     }
 
     JsonConfigFile configFile = await JsonConfigFile.ReadAsync(ClientApp.ClientConfigFile);
-    configFile.Root[request.Key] = request.Kind switch {
-      OptionsUpdateValueKind.String => request.Value,
-      OptionsUpdateValueKind.Boolean => bool.Parse(request.Value),
-      OptionsUpdateValueKind.TimeSpan => IntervalJsonConverter.Parse(request.Value).ToString(),
-      _ => configFile.Root[request.Key]
-    };
+    try
+    {
+      configFile.Root[request.Key] = request.Kind switch {
+        OptionsUpdateValueKind.String => request.Value,
+        OptionsUpdateValueKind.Boolean => bool.Parse(request.Value),
+        OptionsUpdateValueKind.TimeSpan => IntervalJsonConverter.Parse(request.Value).ToString(),
+        _ => configFile.Root[request.Key]
+      };
+    }
+    catch (FormatException e)
+    {
+      return this.BadRequest(e.Message);
+    }
 
     await configFile.WriteAsync(ClientApp.ClientConfigFile);
 

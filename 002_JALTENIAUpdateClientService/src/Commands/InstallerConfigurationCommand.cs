@@ -69,9 +69,13 @@ internal class InstallerConfigurationCommand : Command
             {
                 case "Anonymous":
                 {
-                    // Anonymous writes no AuthMethod key, so any AuthMethod left from an earlier
+                    // Writes the method and drops the credentials, so none left from an earlier
                     // run stays in the file.
                     logger.LogInformation("Setting auth method to Anonymous");
+                    
+                    file.Root["UpdateClient:AuthMethod"] = JsonValue.Create(JALTENIA.UpdateClient.Service.AuthMethod.Anonymous.ToString());
+                    file.Root.Remove("UpdateClient:ServiceKey");
+                    file.Root.Remove("UpdateClient:Username");
                     
                     break;
                 }
@@ -106,10 +110,9 @@ internal class InstallerConfigurationCommand : Command
                 
                 default:
                 {
-                    // An unknown method is only logged. The URLs are still written below and the
-                    // command exits with 0.
+                    // An unknown method writes nothing and gives exit code 1 for the installer.
                     logger.LogError("Unknown authentication method \"{AuthMethod}\"", AuthMethod);
-                    break;
+                    return 1;
                 }
             }
             

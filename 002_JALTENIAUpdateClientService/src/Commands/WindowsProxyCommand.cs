@@ -60,6 +60,7 @@ internal class WindowsProxyCommand : Command
                     StartAfterUpdate = false,
                     WaitProcessId = 0
                 });
+                response.EnsureSuccessStatusCode();
                 var result = await response.Content.ReadFromJsonAsync<RepairRequest>();
             }
             else if (this.Uninstall)
@@ -70,6 +71,7 @@ internal class WindowsProxyCommand : Command
                     InstallationId = this.AppId,
                     WaitProcessId = 0
                 });
+                response.EnsureSuccessStatusCode();
                 var result = await response.Content.ReadFromJsonAsync<UninstallRequest>();
             }
 
@@ -77,7 +79,8 @@ internal class WindowsProxyCommand : Command
         }
         catch (Exception e)
         {
-            // Any failure from the request or from reading the reply ends with exit code 1.
+            // Any failure from the request, a failed lease or a reply that cannot be read ends with
+            // exit code 1.
             logger.LogError(e, "Operation failed");
             return 1;
         }

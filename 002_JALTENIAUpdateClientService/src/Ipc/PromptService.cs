@@ -76,7 +76,7 @@ internal class PromptService : IPromptService
         // Unknown, expired or already answered IDs are ignored, so the first response wins.
         if (this._prompts.TryGetValue(promptId, out var tcs) && !tcs.Task.IsCompleted)
         {
-            tcs.SetResult(result);
+            tcs.TrySetResult(result);
         }
         
         return Task.CompletedTask;

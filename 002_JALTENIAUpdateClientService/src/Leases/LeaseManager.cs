@@ -77,9 +77,18 @@ internal class LeaseManager : ILeaseManager, IHostedService, IAsyncDisposable
         return _ticker.StartAsync();
     }
 
-    public Task StopAsync(CancellationToken cancellationToken)
+    public async Task StopAsync(CancellationToken cancellationToken)
     {
-        return _ticker.StopAsync();
+        await _ticker.StopAsync();
+        // Active leases are cancelled and waited for, so no handler runs past the shutdown.
+        LeaseInfo[] active;
+        lock (_lockObject)
+        {
+            active = _activeLeases.ToArray();
+        }
+        foreach (var info in active)
+            info.CancellationTokenSource.Cancel();
+        await Task.WhenAll(active.Select(x => x.Task!)).WaitAsync(cancellationToken);
     }
 
     public async ValueTask DisposeAsync()

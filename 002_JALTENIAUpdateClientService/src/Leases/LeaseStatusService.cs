@@ -40,8 +40,12 @@ internal class LeaseStatusService : ILeaseStatusService
             return;
         }
 
-        _leases[leaseId] = status with { Progress = progress, ProgressMax = progressMax, ProgressDetail = progressDetail };
-        _hubContext.Clients.All.LeaseUpdate(_leases[leaseId]);
+        // Written only over the status read above, so a lease removed meanwhile stays removed.
+        var updated = status with { Progress = progress, ProgressMax = progressMax, ProgressDetail = progressDetail };
+        if (_leases.TryUpdate(leaseId, updated, status))
+        {
+            _hubContext.Clients.All.LeaseUpdate(updated);
+        }
     }
 
     public List<LeaseStatus> GetSnapshot()

@@ -196,6 +196,8 @@ internal class AuthenticationService : IAuthenticationService, IHostedService, I
                 {
                     _logger.LogWarning("Failed to fetch permissions for user {Username}: {Error}", username, permsResult.Error);
                     Session.Permissions.Clear();
+                    Session.IsLoggedIn = false;
+                    _uacHttpClient.SetBearerToken(null);
                     
                     return (false, permsResult.Error);
                 }

@@ -182,8 +182,9 @@ internal class BuildPatchService
 			try
 			{
 				
-				// A failed chunk comes back as null, and the write below receives that null.
-				var deserializedChunkData = await DownloadChunkAsync(chunk, logger, cancellationToken);
+				// A failed chunk comes back as null and fails the patch, so nothing is written for it.
+				var deserializedChunkData = await DownloadChunkAsync(chunk, logger, cancellationToken)
+					?? throw new InvalidDataException($"Chunk {chunk.Hash} of {file.FileName} could not be downloaded");
 
 				fileStream.Seek((long)chunk.Offset, SeekOrigin.Begin);
 				await fileStream.WriteAsync(deserializedChunkData, cancellationToken);
@@ -221,7 +222,8 @@ internal class BuildPatchService
 			// We don't allow opening multiple FileStreams to the same file, so let's open it on every call and close before the next time it's being awaited
 			await using var fileStream = FileReference.Open(fileRef, FileMode.Open, FileAccess.Write, FileShare.Write);
 			
-			var deserializedChunkData = await DownloadChunkAsync(chunk, logger, cancellationToken);
+			var deserializedChunkData = await DownloadChunkAsync(chunk, logger, cancellationToken)
+				?? throw new InvalidDataException($"Chunk {chunk.Hash} of {file.FileName} could not be downloaded");
 
 			fileStream.Seek((long)chunk.Offset, SeekOrigin.Begin);
 			await fileStream.WriteAsync(deserializedChunkData, cancellationToken);

@@ -18,7 +18,7 @@ internal static class BuildPatchUtils
 		var length = hex.Length;
 		// An odd length drops the last character; "abc" yields one byte.
 		var bytes = new byte[length / 2];
-		for (var i = 0; i < length; i += 2)
+		for (var i = 0; i + 1 < length; i += 2)
 		{
 			// Any non-hex pair throws FormatException.
 			bytes[i / 2] = Convert.ToByte(hex.Substring(i, 2), 16);

@@ -111,10 +111,14 @@ public class ViewMap
                     break;
                 }
 
-                // Replacement, if we find a shorter version of the current root.
+                // Replacement, if we find a shorter version of the current root; later roots it
+                // covers as well are dropped.
                 if (result[i].StartsWith(strippedSource, comparison))
                 {
                     result[i] = strippedSource;
+                    for (var j = result.Count - 1; j > i; j--)
+                        if (result[j].StartsWith(strippedSource, comparison))
+                            result.RemoveAt(j);
                     found = true;
                     break;
                 }

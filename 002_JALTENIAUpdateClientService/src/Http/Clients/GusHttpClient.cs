@@ -142,10 +142,8 @@ internal sealed class GusHttpClient(
             await using var fileStream = new FileStream(file, FileMode.Open, FileAccess.Read);
             using var sc = new StreamContent(fileStream);
             content.Add(sc, "file", Path.GetFileName(file));
-            // The query values are inserted without URL encoding, so a name containing '&', '#' or
-            // spaces would change the query string.
             var result = await HttpClient.PostAsync(
-                $"api/v1/Telemetry?deviceName={machineName}&isLease={isLease}&hwid={hwid}",
+                $"api/v1/Telemetry?deviceName={WebUtility.UrlEncode(machineName)}&isLease={isLease}&hwid={WebUtility.UrlEncode(hwid)}",
                 content,
                 cancellationToken);
             // Conflict counts as success along with OK, so a caller treats that upload as done.
