@@ -135,9 +135,9 @@ internal class InstallationHandler : LeaseHandler<InstallationRequest>
 
                 // Pre-install scripts run before any file is downloaded, so a false result leaves
                 // the folder without new files from this lease.
-                var hasScripts = await ScriptRunner.ExecuteScriptAsync(manifest.Scripts, ScriptType.PreInstall, installationDirectory, _logger, scriptContext, cancellationToken);
+                var preInstallScriptsSucceeded = await ScriptRunner.ExecuteScriptAsync(manifest.Scripts, ScriptType.PreInstall, installationDirectory, _logger, scriptContext, cancellationToken);
 
-                if (!hasScripts)
+                if (!preInstallScriptsSucceeded)
                 {
                     _logger.LogError("Pre-install scripts failed");
 
@@ -176,9 +176,9 @@ internal class InstallationHandler : LeaseHandler<InstallationRequest>
                 // scripts, so those scripts can see it.
                 await ConfigGenerator.GenerateConfigurationFilesAsync(_logger, db, branch, installationDirectory, message.Persistency);
 
-                var sucessPost = await ScriptRunner.ExecuteScriptAsync(manifest.Scripts, ScriptType.PostInstall, installationDirectory, _logger, scriptContext, cancellationToken);
+                var postInstallScriptsSucceeded = await ScriptRunner.ExecuteScriptAsync(manifest.Scripts, ScriptType.PostInstall, installationDirectory, _logger, scriptContext, cancellationToken);
 
-                if (!sucessPost)
+                if (!postInstallScriptsSucceeded)
                 {
                     _logger.LogError("Post-install scripts failed");
 

@@ -100,7 +100,7 @@ internal class UpdateHandler : LeaseHandler<UpdateRequest>
 
             _logger.LogInformation("Building script context");
 
-            var initialParameterStatus = await ScriptRunner.BuildScriptContextAsync(
+            var scriptContext = await ScriptRunner.BuildScriptContextAsync(
                 _logger,
                 _gusHttpClient,
                 installationConfiguration,
@@ -109,7 +109,7 @@ internal class UpdateHandler : LeaseHandler<UpdateRequest>
                 cancellationToken
             );
 
-            _logger.LogInformation("Script context built: {@ScriptContext}", initialParameterStatus);
+            _logger.LogInformation("Script context built: {@ScriptContext}", scriptContext);
 
             PublicManifestDto? manifest;
             _logger.LogInformation("Fetching manifest");
@@ -137,7 +137,7 @@ internal class UpdateHandler : LeaseHandler<UpdateRequest>
             _logger.LogInformation("Fetched manifest {ManifestId} (Delta {IsDelta}) built on {CreationDate} containing {FileCount} files", manifest.ManifestId, manifest.IsDelta, manifest.CreationTime, manifest.Files.Count);
             _leaseStatusService.UpdateProgress(leaseId, 0, manifest.Files.Count, statusMessage);
 
-            var preUpdateScriptsSucceeded = await ScriptRunner.ExecuteScriptAsync(manifest.Scripts, JALTENIA.UpdateClient.Service.Http.Clients.DTOs.GUS.ScriptType.PreUpdate, installationDirectory, _logger, initialParameterStatus, cancellationToken);
+            var preUpdateScriptsSucceeded = await ScriptRunner.ExecuteScriptAsync(manifest.Scripts, ScriptType.PreUpdate, installationDirectory, _logger, scriptContext, cancellationToken);
 
             if (!preUpdateScriptsSucceeded)
             {
@@ -189,7 +189,7 @@ internal class UpdateHandler : LeaseHandler<UpdateRequest>
                     await ConfigGenerator.GenerateConfigurationFilesAsync(_logger, persistencyDb, branch, installationDirectory, installationConfiguration);
                 }
 
-                var postUpdateScriptsSucceeded = await ScriptRunner.ExecuteScriptAsync(manifest.Scripts, JALTENIA.UpdateClient.Service.Http.Clients.DTOs.GUS.ScriptType.PostUpdate, installationDirectory, _logger, initialParameterStatus, cancellationToken);
+                var postUpdateScriptsSucceeded = await ScriptRunner.ExecuteScriptAsync(manifest.Scripts, ScriptType.PostUpdate, installationDirectory, _logger, scriptContext, cancellationToken);
                 if (!postUpdateScriptsSucceeded)
                 {
                     _logger.LogError("Post-update scripts failed");
