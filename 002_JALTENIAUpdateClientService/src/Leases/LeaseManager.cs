@@ -1,4 +1,3 @@
-using JALTENIA.UpdateClient.Service.Services;
 using Klukule.IO;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
@@ -51,7 +50,7 @@ internal class LeaseManager : ILeaseManager, IHostedService, IAsyncDisposable
         // Handlers are keyed by LeaseType, so two handlers with the same type make ToDictionary
         // throw at construction.
         _typeToLeaseHandler = leaseHandlers.ToDictionary(x => x.LeaseType);
-        _ticker = clock.AddTicker<ServerPollerService>(TimeSpan.Zero, TickAsync, logger);
+        _ticker = clock.AddTicker<LeaseManager>(TimeSpan.Zero, TickAsync, logger);
     }
 
     public void AddLease(Lease lease)
@@ -98,11 +97,11 @@ internal class LeaseManager : ILeaseManager, IHostedService, IAsyncDisposable
 
     private ValueTask<TimeSpan?> TickAsync(CancellationToken cancellationToken)
     {
-        List<PendingLease> _toRemove;
+        List<PendingLease> toRemove;
 
         lock (_lockObject)
         {
-            _toRemove = new List<PendingLease>();
+            toRemove = new List<PendingLease>();
             foreach (var entry in _pendingLeases)
             {
                 // A pending lease whose Id matches an active one waits, so one Id never runs twice
@@ -118,11 +117,11 @@ internal class LeaseManager : ILeaseManager, IHostedService, IAsyncDisposable
                     info.Task = Task.Run(() => HandleLeaseAsync(info), CancellationToken.None);
 
                     _activeLeases.Add(info);
-                    _toRemove.Add(entry);
+                    toRemove.Add(entry);
                 }
             }
 
-            _pendingLeases.RemoveAll(x => _toRemove.Contains(x));
+            _pendingLeases.RemoveAll(x => toRemove.Contains(x));
             // Finished leases leave only after promotion, so a waiting duplicate Id starts on the
             // next tick at the earliest. Cancelled leases are counted as completed too.
             var numRemoved = _activeLeases.RemoveAll(x => x.Lease.State is LeaseState.Completed or LeaseState.Cancelled);
