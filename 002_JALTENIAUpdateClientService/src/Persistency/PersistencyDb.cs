@@ -95,15 +95,13 @@ internal sealed class PersistencyDb : IPersistencyDb
     /// </summary>
     public static async Task<PersistencyDb> CreateInMemoryAsync(CancellationToken cancellationToken = default)
     {
-        var db = await CreateAsync("Data Source=:memory:", cancellationToken);
-        return db;
+        return await CreateAsync("Data Source=:memory:", cancellationToken);
     }
     public static async Task<PersistencyDb> CreateFromFileAsync(FileReference file, CancellationToken cancellationToken = default)
     {
         // The file reference goes into the connection string as its text. SQLite creates the file
         // if it does not exist, and the migrations then build the schema from version 0.
-        var db = await CreateAsync($"Data Source={file}", cancellationToken);
-        return db;
+        return await CreateAsync($"Data Source={file}", cancellationToken);
     }
     public static Task<PersistencyDb> CreateFromDefaultFileAsync(CancellationToken cancellationToken = default)
     {
@@ -198,8 +196,7 @@ internal sealed class PersistencyDb : IPersistencyDb
     {
         // Matches the productId column, the server's Guid, not the local row Id. Returns null when
         // no row matches. If duplicates exist, which row comes first is not defined.
-        var products = await _connection.QueryFirstOrDefaultAsync<ProductRow>($"SELECT * FROM Products WHERE productId = @ProductId;", new { ProductId = serverId });
-        return products;
+        return await _connection.QueryFirstOrDefaultAsync<ProductRow>($"SELECT * FROM Products WHERE productId = @ProductId;", new { ProductId = serverId });
     }
     /// <inheritdoc />
     public async Task UpdateProductAsync(ProductRow product)
@@ -231,12 +228,11 @@ internal sealed class PersistencyDb : IPersistencyDb
         // last_insert_rowid() runs in the same batch on the same connection, so it returns the Id
         // of the row just inserted. It is read as an int, so row ids above int.MaxValue would not
         // fit.
-        var result = await _connection.ExecuteScalarAsync<int>(
+        return await _connection.ExecuteScalarAsync<int>(
             @"INSERT INTO Products (serverId, productId, productName, productExecutable, productIcon, productAuthor, launchArguments, requiresAdministrator, isService, suite, isAvailable, shortcutIconIndex, productPermission, defaultInstallationPath)
             VALUES (@ServerId, @ProductId, @ProductName, @ProductExecutable, @ProductIcon, @ProductAuthor, @LaunchArguments, @RequiresAdministrator, @IsService, @Suite, @IsAvailable, @ShortcutIconIndex, @ProductPermission, @DefaultInstallationPath);
             SELECT last_insert_rowid();",
             product);
-        return result;
     }
     /// <inheritdoc />
     public async Task DeleteProductAsync(int id)
@@ -251,23 +247,20 @@ internal sealed class PersistencyDb : IPersistencyDb
     /// <inheritdoc />
     public async Task<IEnumerable<BranchRow>> GetBranchesAsync()
     {
-        var branches = await _connection.QueryAsync<BranchRow>($"SELECT * FROM Branches;");
-        return branches;
+        return await _connection.QueryAsync<BranchRow>($"SELECT * FROM Branches;");
     }
 
     /// <inheritdoc />
     public async Task<IEnumerable<BranchRow>> GetBranchesAsync(int productId)
     {
         // Returns an empty sequence when the product has no branches.
-        var branches = await _connection.QueryAsync<BranchRow>($"SELECT * FROM Branches WHERE productId = @ProductId;", new { ProductId = productId });
-        return branches;
+        return await _connection.QueryAsync<BranchRow>($"SELECT * FROM Branches WHERE productId = @ProductId;", new { ProductId = productId });
     }
 
     /// <inheritdoc />
     public async Task<BranchRow> GetBranchAsync(int id)
     {
-        var branch = await _connection.QueryFirstOrDefaultAsync<BranchRow>($"SELECT * FROM Branches WHERE Id = @Id;", new { Id = id });
-        return branch;
+        return await _connection.QueryFirstOrDefaultAsync<BranchRow>($"SELECT * FROM Branches WHERE Id = @Id;", new { Id = id });
     }
 
     /// <inheritdoc />
@@ -275,19 +268,17 @@ internal sealed class PersistencyDb : IPersistencyDb
     {
         // A branch's server id is only looked up within one product, so the same branchId may
         // appear under different products.
-        var branch = await _connection.QueryFirstOrDefaultAsync<BranchRow>($"SELECT * FROM Branches WHERE productId = @ProductId AND branchId = @BranchId;", new { ProductId = productId, BranchId = serverId });
-        return branch;
+        return await _connection.QueryFirstOrDefaultAsync<BranchRow>($"SELECT * FROM Branches WHERE productId = @ProductId AND branchId = @BranchId;", new { ProductId = productId, BranchId = serverId });
     }
 
     /// <inheritdoc />
     public async Task<int> InsertBranchAsync(BranchRow branch)
     {
-        var result = await _connection.ExecuteScalarAsync<int>(
+        return await _connection.ExecuteScalarAsync<int>(
             @"INSERT INTO Branches (productId, branchId, name, isAvailable, branchPermission)
             VALUES (@ProductId, @BranchId, @Name, @IsAvailable, @BranchPermission);
             SELECT last_insert_rowid();",
             branch);
-        return result;
     }
 
     /// <inheritdoc />
@@ -315,41 +306,36 @@ internal sealed class PersistencyDb : IPersistencyDb
     /// <inheritdoc />
     public async Task<IEnumerable<VersionRow>> GetVersionsAsync()
     {
-        var versions = await _connection.QueryAsync<VersionRow>($"SELECT * FROM Versions;");
-        return versions;
+        return await _connection.QueryAsync<VersionRow>($"SELECT * FROM Versions;");
     }
 
     /// <inheritdoc />
     public async Task<IEnumerable<VersionRow>> GetVersionsAsync(int branchId)
     {
         // Returns an empty sequence when the branch has no versions.
-        var versions = await _connection.QueryAsync<VersionRow>($"SELECT * FROM Versions WHERE branchId = @BranchId;", new { BranchId = branchId });
-        return versions;
+        return await _connection.QueryAsync<VersionRow>($"SELECT * FROM Versions WHERE branchId = @BranchId;", new { BranchId = branchId });
     }
 
     /// <inheritdoc />
     public async Task<VersionRow> GetVersionAsync(int id)
     {
-        var version = await _connection.QueryFirstOrDefaultAsync<VersionRow>($"SELECT * FROM Versions WHERE Id = @Id;", new { Id = id });
-        return version;
+        return await _connection.QueryFirstOrDefaultAsync<VersionRow>($"SELECT * FROM Versions WHERE Id = @Id;", new { Id = id });
     }
 
     /// <inheritdoc />
     public async Task<VersionRow> GetVersionByServerIdAsync(int branchId, string serverId)
     {
-        var version = await _connection.QueryFirstOrDefaultAsync<VersionRow>($"SELECT * FROM Versions WHERE branchId = @BranchId AND versionName = @VersionId;", new { BranchId = branchId, VersionId = serverId });
-        return version;
+        return await _connection.QueryFirstOrDefaultAsync<VersionRow>($"SELECT * FROM Versions WHERE branchId = @BranchId AND versionName = @VersionId;", new { BranchId = branchId, VersionId = serverId });
     }
 
     /// <inheritdoc />
     public async Task<int> InsertVersionAsync(VersionRow version)
     {
-        var result = await _connection.ExecuteScalarAsync<int>(
+        return await _connection.ExecuteScalarAsync<int>(
             @"INSERT INTO Versions (branchId, versionId, versionName, isLatest, isAvailable)
             VALUES (@BranchId, @VersionId, @VersionName, @IsLatest, @IsAvailable);
             SELECT last_insert_rowid();",
             version);
-        return result;
     }
 
     /// <inheritdoc />
@@ -377,36 +363,31 @@ internal sealed class PersistencyDb : IPersistencyDb
     /// <inheritdoc />
     public async Task<IEnumerable<PersistencyRow>> GetPersistencyAsync()
     {
-        var products = await _connection.QueryAsync<PersistencyRow>($"SELECT * FROM GlobalConfiguration;");
-        return products;
+        return await _connection.QueryAsync<PersistencyRow>($"SELECT * FROM GlobalConfiguration;");
     }
     /// <inheritdoc />
     public async Task<PersistencyRow> GetPersistencyAsync(int id)
     {
-        var records =
-            await _connection.QueryFirstOrDefaultAsync<PersistencyRow>($"SELECT * FROM GlobalConfiguration WHERE Id = @Id;",
+        return await _connection.QueryFirstOrDefaultAsync<PersistencyRow>($"SELECT * FROM GlobalConfiguration WHERE Id = @Id;",
                 new { Id = id});
-        return records;
     }
     /// <inheritdoc />
     public async Task<PersistencyRow> GetPersistencyAsync(string key)
     {
         // Lookup is by key. Returns null when the key is absent, and an undefined one of several
         // rows if the key was inserted more than once.
-        var product = await _connection.QueryFirstOrDefaultAsync<PersistencyRow>($"SELECT * FROM GlobalConfiguration WHERE Key = @Key;", new { Key = key });
-        return product;
+        return await _connection.QueryFirstOrDefaultAsync<PersistencyRow>($"SELECT * FROM GlobalConfiguration WHERE Key = @Key;", new { Key = key });
     }
     /// <inheritdoc />
     public async Task<int> InsertPersistencyAsync(PersistencyRow persistency)
     {
         // Inserts unconditionally, so calling this for a key that already exists adds another row
         // with that key.
-        var result = await _connection.ExecuteScalarAsync<int>(
+        return await _connection.ExecuteScalarAsync<int>(
             @"INSERT INTO GlobalConfiguration (key, value)
             VALUES (@Key, @Value);
             SELECT last_insert_rowid();",
             persistency);
-        return result;
     }
     /// <inheritdoc />
     public async Task<int> InsertPersistencyAsync(string key, string value)
@@ -438,19 +419,17 @@ internal sealed class PersistencyDb : IPersistencyDb
     public async Task<IEnumerable<WizardFileRow>> GetWizardsAsync(int branchId)
     {
         // Returns an empty sequence when the branch has no wizard files.
-        var products = await _connection.QueryAsync<WizardFileRow>($"SELECT * FROM Wizards WHERE branchId = @BranchId;", new { BranchId = branchId });
-        return products;
+        return await _connection.QueryAsync<WizardFileRow>($"SELECT * FROM Wizards WHERE branchId = @BranchId;", new { BranchId = branchId });
     }
 
     /// <inheritdoc />
     public async Task<int> InsertWizardAsync(WizardFileRow wizard)
     {
-        var result = await _connection.ExecuteScalarAsync<int>(
+        return await _connection.ExecuteScalarAsync<int>(
             @"INSERT INTO Wizards (branchId, wizardId, fileName, format)
             VALUES (@BranchId, @WizardId, @FileName, @Format);
             SELECT last_insert_rowid();",
             wizard);
-        return result;
     }
 
     /// <inheritdoc />
@@ -477,19 +456,17 @@ internal sealed class PersistencyDb : IPersistencyDb
     {
         // Entries come back in whatever order SQLite returns them. The order column is not applied
         // here.
-        var wizardEntries = await _connection.QueryAsync<WizardFileEntryRow>($"SELECT * FROM WizardFields WHERE wizardId = @WizardId;", new { WizardId = wizardId });
-        return wizardEntries;
+        return await _connection.QueryAsync<WizardFileEntryRow>($"SELECT * FROM WizardFields WHERE wizardId = @WizardId;", new { WizardId = wizardId });
     }
 
     /// <inheritdoc />
     public async Task<int> InsertWizardEntryAsync(WizardFileEntryRow entry)
     {
-        var result = await _connection.ExecuteScalarAsync<int>(
+        return await _connection.ExecuteScalarAsync<int>(
             @"INSERT INTO WizardFields (wizardId, entryId, 'order', key, defaultValue, displayName, type, persistenceId)
             VALUES (@WizardId, @EntryId, @Order, @Key, @DefaultValue, @DisplayName, @Type, @PersistenceId);
             SELECT last_insert_rowid();",
             entry);
-        return result;
     }
 
     /// <inheritdoc />
@@ -520,27 +497,24 @@ internal sealed class PersistencyDb : IPersistencyDb
     /// <inheritdoc />
     public async Task<IEnumerable<InstallationRow>> GetInstallationsAsync()
     {
-        var products = await _connection.QueryAsync<InstallationRow>($"SELECT * FROM InstallationRecords;");
-        return products;
+        return await _connection.QueryAsync<InstallationRow>($"SELECT * FROM InstallationRecords;");
     }
 
     /// <inheritdoc />
     public async Task<InstallationRow> GetInstallationAsync(int id)
     {
-        var record = await _connection.QueryFirstOrDefaultAsync<InstallationRow>($"SELECT * FROM InstallationRecords WHERE Id = @Id;", new { Id = id });
-        return record;
+        return await _connection.QueryFirstOrDefaultAsync<InstallationRow>($"SELECT * FROM InstallationRecords WHERE Id = @Id;", new { Id = id });
     }
 
     /// <inheritdoc />
     public async Task<int> InsertInstallationAsync(InstallationRow installation)
     {
         // Returns the new row's Id from the same batch, like the other inserts.
-        var result = await _connection.ExecuteScalarAsync<int>(
+        return await _connection.ExecuteScalarAsync<int>(
             @"INSERT INTO InstallationRecords (productId, branchId, versionId, installationPath, installationArguments, newVersionAvailable, latestVersionId, updateFailed, repairFailed)
             VALUES (@ProductId, @BranchId, @VersionId, @InstallationPath, @InstallationArguments, @NewVersionAvailable, @LatestVersionId, @UpdateFailed, @RepairFailed);
             SELECT last_insert_rowid();",
             installation);
-        return result;
     }
 
     /// <inheritdoc />
@@ -574,28 +548,24 @@ internal sealed class PersistencyDb : IPersistencyDb
     /// <inheritdoc />
     public async Task<IEnumerable<InstallationPersistencyRow>> GetInstallationPersistencyAsync(int installationId)
     {
-        var records =
-            await _connection.QueryAsync<InstallationPersistencyRow>($"SELECT * FROM InstallationConfiguration WHERE installationId = @InstallationId;",
+        return await _connection.QueryAsync<InstallationPersistencyRow>($"SELECT * FROM InstallationConfiguration WHERE installationId = @InstallationId;",
                 new { InstallationId = installationId });
-        return records;
     }
     /// <inheritdoc />
     public async Task<InstallationPersistencyRow> GetInstallationPersistencyAsync(int installationId, string key)
     {
         // Returns null when the installation has no value under this key.
-        var records = await _connection.QueryFirstOrDefaultAsync<InstallationPersistencyRow>($"SELECT * FROM InstallationConfiguration WHERE installationId = @InstallationId AND key = @Key;", new { InstallationId = installationId, Key = key });
-        return records;
+        return await _connection.QueryFirstOrDefaultAsync<InstallationPersistencyRow>($"SELECT * FROM InstallationConfiguration WHERE installationId = @InstallationId AND key = @Key;", new { InstallationId = installationId, Key = key });
     }
     /// <inheritdoc />
     public async Task<int> InsertInstallationPersistencyAsync(InstallationPersistencyRow persistency)
     {
         // Inserts unconditionally, so the same key can end up stored twice for one installation.
-        var result = await _connection.ExecuteScalarAsync<int>(
+        return await _connection.ExecuteScalarAsync<int>(
             @"INSERT INTO InstallationConfiguration (installationId, key, value)
             VALUES (@InstallationId, @Key, @Value);
             SELECT last_insert_rowid();",
             persistency);
-        return result;
     }
     /// <inheritdoc />
     public async Task<int> InsertInstallationPersistencyAsync(int installationId, string key, string value)
