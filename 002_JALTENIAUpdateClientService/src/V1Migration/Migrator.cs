@@ -71,8 +71,8 @@ internal class Migrator : IDisposable
             // The V1 database is renamed to .bak before anything else runs. From here on its data
             // exists only under that name, and it is read back from there in MigrateStateAsync.
             // overwrite: true means a repeated run replaces an older .bak.
-            FileReference runtimeFile = V1DatabaseFile.ChangeExtension(".bak");
-            FileReference.Move(V1DatabaseFile, runtimeFile, overwrite: true);
+            FileReference backupFile = V1DatabaseFile.ChangeExtension(".bak");
+            FileReference.Move(V1DatabaseFile, backupFile, overwrite: true);
 
             // Grab a list of servers from GUS 1.0
             _migrationLogger.LogInformation("--- Querying list of servers");
@@ -95,7 +95,7 @@ internal class Migrator : IDisposable
             await FillCacheAsync(servers);
 
             // Do the actual data migration
-            bool result = await MigrateStateAsync(runtimeFile);
+            bool result = await MigrateStateAsync(backupFile);
 
             if (result)
                 _migrationLogger.LogInformation("Migration completed successfully");
@@ -123,13 +123,13 @@ internal class Migrator : IDisposable
 
             // Same move-aside as the database. If the V1 config file is absent, Move throws and
             // the catch records the failure.
-            FileReference tempConfig = V1ConfigFile.ChangeExtension(".bak");
-            FileReference.Move(V1ConfigFile, tempConfig, overwrite: true);
+            FileReference backupConfigFile = V1ConfigFile.ChangeExtension(".bak");
+            FileReference.Move(V1ConfigFile, backupConfigFile, overwrite: true);
 
             _migrationLogger.LogInformation("--- Migrating v1 config to v2");
 
-            _migrationLogger.LogInformation("Reading old config file {ConfigFile}", tempConfig);
-            var oldConfig = await JsonConfigFile.ReadAsync(tempConfig);
+            _migrationLogger.LogInformation("Reading old config file {ConfigFile}", backupConfigFile);
+            var oldConfig = await JsonConfigFile.ReadAsync(backupConfigFile);
 
             // Read new config file AFTER we had a chance to synthesize some defaults for it
             _migrationLogger.LogInformation("Read new config file {ConfigFile}", ClientApp.ClientConfigFile);
@@ -475,15 +475,14 @@ internal class Migrator : IDisposable
         try
         {
             using var client = new HttpClient();
-            var request = await client.GetAsync(serverListUrl);
+            var response = await client.GetAsync(serverListUrl);
 
             // A non-success status throws HttpRequestException before any body is read.
-            request.EnsureSuccessStatusCode();
+            response.EnsureSuccessStatusCode();
 
             // ReadFromJsonAsync uses web defaults, so property names in the response match
             // McpServerProfile case-insensitively.
-            var response = await request.Content.ReadFromJsonAsync<McpServerProfile[]>();
-            return response!;
+            return (await response.Content.ReadFromJsonAsync<McpServerProfile[]>())!;
         }
         catch (Exception exception)
         {
