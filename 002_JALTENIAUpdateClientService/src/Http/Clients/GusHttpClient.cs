@@ -161,7 +161,7 @@ internal sealed class GusHttpClient(
     /// </summary>
     public async Task<bool> ReportUpdateCheckAsync(DirectoryReference installationDirectory, Guid branchId, string version, string vendorSpec)
     {
-        var x = new DeviceTelemetryRequest()
+        var request = new DeviceTelemetryRequest()
         {
             Event = DeviceTelemetryEvent.UpdateCheck,
             HWID = this.GenerateHwid(),
@@ -176,7 +176,7 @@ internal sealed class GusHttpClient(
         try
         {
             // No cancellation token is passed, so the call runs until the client's own timeout.
-            var result = await JalteniaHttpRequest.PostAsync(HttpClient, "api/v1/Agent/Telemetry", x, default);
+            var result = await JalteniaHttpRequest.PostAsync(HttpClient, "api/v1/Agent/Telemetry", request, default);
             var bResult = result.IsSuccessStatusCode;
             if (!bResult)
             {
@@ -196,7 +196,7 @@ internal sealed class GusHttpClient(
 
     public async Task<bool> ReportInstallationAsync(DirectoryReference installationDirectory, Guid branchId, string version, string vendorSpec)
     {
-        var x = new DeviceTelemetryRequest()
+        var request = new DeviceTelemetryRequest()
         {
             Event = DeviceTelemetryEvent.Install,
             HWID = this.GenerateHwid(),
@@ -210,7 +210,7 @@ internal sealed class GusHttpClient(
 
         try
         {
-            var result = await JalteniaHttpRequest.PostAsync(HttpClient, "api/v1/Agent/Telemetry", x, default);
+            var result = await JalteniaHttpRequest.PostAsync(HttpClient, "api/v1/Agent/Telemetry", request, default);
             var bResult = result.IsSuccessStatusCode;
             if (!bResult)
             {
@@ -231,7 +231,7 @@ internal sealed class GusHttpClient(
     /// </summary>
     public async Task<bool> ReportUninstallationAsync(DirectoryReference installationDirectory, Guid branchId, string version, string vendorSpec)
     {
-        var x = new DeviceTelemetryRequest()
+        var request = new DeviceTelemetryRequest()
         {
             Event = DeviceTelemetryEvent.Install,
             HWID = this.GenerateHwid(),
@@ -245,7 +245,7 @@ internal sealed class GusHttpClient(
 
         try
         {
-            var result = await JalteniaHttpRequest.PostAsync(HttpClient, "api/v1/Agent/Telemetry", x, default);
+            var result = await JalteniaHttpRequest.PostAsync(HttpClient, "api/v1/Agent/Telemetry", request, default);
             var bResult = result.IsSuccessStatusCode;
             if (!bResult)
             {
@@ -267,7 +267,7 @@ internal sealed class GusHttpClient(
     /// </summary>
     public async Task<bool> ReportExternalTelemetryEventAsync(Service.ExternalTelemetry.ExternalTelemetryEvent data)
     {
-        var x = new DeviceTelemetryRequest()
+        var request = new DeviceTelemetryRequest()
         {
             Event = DeviceTelemetryEvent.External,
             HWID = this.GenerateHwid(),
@@ -282,7 +282,7 @@ internal sealed class GusHttpClient(
 
         try
         {
-            var result = await JalteniaHttpRequest.PostAsync(HttpClient, "api/v1/Agent/Telemetry", x, default);
+            var result = await JalteniaHttpRequest.PostAsync(HttpClient, "api/v1/Agent/Telemetry", request, default);
             var bResult = result.IsSuccessStatusCode;
             if (!bResult)
             {
