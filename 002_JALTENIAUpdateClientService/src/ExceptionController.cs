@@ -22,7 +22,7 @@ namespace JALTENIA.UpdateClient.Service
             // and filter exceptions are included in the handler that calls this controller.
             IExceptionHandlerPathFeature? exceptionHandlerPathFeature = HttpContext.Features.Get<IExceptionHandlerPathFeature>();
             // The status stays 500 unless a StructuredHttpException supplies its own.
-            int statusCode = 500;
+            int statusCode = StatusCodes.Status500InternalServerError;
             
             LogEvent? logEvent;
             if (exceptionHandlerPathFeature == null)

@@ -14,14 +14,14 @@ public class CatalogController : JalteniaControllerBase
     }
 
     [HttpGet("/api/v1/catalog/available")]
-    [ProducesResponseType(typeof(AvailableCatalogResponse), 200)]
+    [ProducesResponseType(typeof(AvailableCatalogResponse), StatusCodes.Status200OK)]
     public async Task<IActionResult> GetAvailableCatalogAsync()
     {
         return Ok(await _catalogProvider.GetAvailableCatalogAsync(HttpContext.RequestAborted));
     }
 
     [HttpGet("/api/v1/catalog/installed")]
-    [ProducesResponseType(typeof(InstalledCatalogResponse), 200)]
+    [ProducesResponseType(typeof(InstalledCatalogResponse), StatusCodes.Status200OK)]
     public async Task<IActionResult> GetInstalledCatalogAsync()
     {
         return Ok(await _catalogProvider.GetInstalledCatalogAsync(HttpContext.RequestAborted));

@@ -17,7 +17,7 @@ public class ConfigurationController: Utilities.JalteniaControllerBase
 
     [HttpGet]
     [Route("/api/v1/configuration")]
-    [ProducesResponseType(typeof(Dictionary<string, string>), 200)]
+    [ProducesResponseType(typeof(Dictionary<string, string>), StatusCodes.Status200OK)]
     public async Task<IActionResult> GetConfigurationAsync()
     {
         // Passing RequestAborted cancels the database access when the client disconnects.
@@ -27,7 +27,7 @@ public class ConfigurationController: Utilities.JalteniaControllerBase
 
     [HttpGet]
     [Route("/api/v1/configuration/{key}")]
-    [ProducesResponseType(typeof(string), 200)]
+    [ProducesResponseType(typeof(string), StatusCodes.Status200OK)]
     public async Task<IActionResult> GetConfigurationAsync(string key)
     {
         var value = await _Service.GetGlobalConfigurationAsync(key, HttpContext.RequestAborted);

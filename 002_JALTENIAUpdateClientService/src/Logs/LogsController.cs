@@ -45,7 +45,7 @@ public class LogsController : JalteniaControllerBase
     }
 
     [HttpGet("/api/v1/logs/files")]
-    [ProducesResponseType(typeof(List<VirtualFileSystemNode>), 200)]
+    [ProducesResponseType(typeof(List<VirtualFileSystemNode>), StatusCodes.Status200OK)]
     public IActionResult GetFiles([FromQuery] string? path)
     {
         var nodes = _fileSystem.EnumerateDirectory(path ?? "");

@@ -11,7 +11,7 @@ public class WizardController(IWizardGeneratorService generatorService) : Jalten
     /// of entries.
     /// </summary>
     [HttpPost("/api/v1/wizard")]
-    [ProducesResponseType(typeof(GenerateWizardResponse), 200)]
+    [ProducesResponseType(typeof(GenerateWizardResponse), StatusCodes.Status200OK)]
     public async Task<IActionResult> GenerateWizardDataAsync([FromBody] GenerateWizardEntry[] entries)
     {
         // The generated response is returned unchanged with status 200.

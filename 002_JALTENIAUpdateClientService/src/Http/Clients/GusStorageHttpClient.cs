@@ -39,7 +39,7 @@ internal sealed class GusStorageHttpClient(
         using var requestMessage = new HttpRequestMessage(HttpMethod.Get, "/data/depot/" + depot + "/chunk/" + chunkHash);
         // Asks for HTTP/2. With the default version policy, a server that only speaks HTTP/1.1
         // makes the request fail instead of falling back.
-        requestMessage.Version = new(2, 0);
+        requestMessage.Version = HttpVersion.Version20;
 
         var result = await HttpClient.SendAsync(requestMessage, cancellationToken);
 
