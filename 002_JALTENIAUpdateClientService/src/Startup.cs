@@ -410,7 +410,7 @@ class Startup
 
     private class SwaggerSchemaFilter : ISchemaFilter
     {
-        public void Apply(Microsoft.OpenApi.Models.OpenApiSchema schema, SchemaFilterContext context)
+        public void Apply(OpenApiSchema schema, SchemaFilterContext context)
         {
             // Utf8String is documented as a plain string instead of an object with its own
             // properties.

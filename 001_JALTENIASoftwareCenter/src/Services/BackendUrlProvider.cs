@@ -59,7 +59,7 @@ namespace JALTENIA.SoftwareCenter.Services
             // Settings are read twice because the first pass decides where client.json lives; the
             // second pass adds that file, so its HttpPort, like other values, can override what
             // the first pass saw.
-            IConfiguration serverConfig = CreateConfig(global!.Installed, (dataDir == null) ? null : FileReference.Combine(dataDir, "client.json"));
+            IConfiguration serverConfig = CreateConfig(global.Installed, (dataDir == null) ? null : FileReference.Combine(dataDir, "client.json"));
 
             ClientSettings settings = new();
             serverConfig.GetSection("UpdateClient").Bind(settings);

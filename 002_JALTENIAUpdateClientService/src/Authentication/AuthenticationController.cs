@@ -35,7 +35,7 @@ public class AuthenticationController : JalteniaControllerBase
     {
       Method = session.Method,
       IsAuthenticated = session.IsLoggedIn,
-      Permissions = (session.Permissions)
+      Permissions = session.Permissions
     });
   }
 

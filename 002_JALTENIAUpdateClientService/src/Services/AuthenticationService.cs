@@ -113,10 +113,9 @@ internal class AuthenticationService : IAuthenticationService, IHostedService, I
     /// <param name="cancellationToken">Cancellation token</param>
     public async Task LogoutAsync(CancellationToken cancellationToken = default)
     {
-        var session = Session;
         // Only interactive sessions are logged out here. A service account session that was
         // dropped would be signed in again by the ticker on its next run.
-        if (session is not {IsLoggedIn: true, Method: AuthMethod.Interactive})
+        if (Session is not {IsLoggedIn: true, Method: AuthMethod.Interactive})
         {
             // Session is not active, or can't be logged out.
             return;
