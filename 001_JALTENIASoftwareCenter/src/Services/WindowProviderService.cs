@@ -89,8 +89,8 @@ internal class WindowProviderService(BackendUrlProvider provider, ILogger<Window
             }
         };
 
-        var openLogs = new ToolStripMenuItem("Nahrát logy");
-        openLogs.Click += async (sender, args) =>
+        var uploadLogs = new ToolStripMenuItem("Nahrát logy");
+        uploadLogs.Click += async (sender, args) =>
         {
             // The start notice is best effort; the upload proceeds even if the toast cannot be
             // shown.
@@ -140,7 +140,7 @@ internal class WindowProviderService(BackendUrlProvider provider, ILogger<Window
         contextMenu.Items.Add(openMainMenuItem);
         contextMenu.Items.Add(new ToolStripSeparator());
         contextMenu.Items.Add(openLogsFolder);
-        contextMenu.Items.Add(openLogs);
+        contextMenu.Items.Add(uploadLogs);
         contextMenu.Items.Add(new ToolStripSeparator());
         contextMenu.Items.Add(exit);
 
