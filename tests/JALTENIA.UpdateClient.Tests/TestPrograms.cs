@@ -14,7 +14,7 @@ public sealed class ProgramProcess : IAsyncDisposable
     private static readonly string s_buildDir = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name; // Debug or Release
 
     public static string RepoRoot { get; } = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
-    public static string ServiceDll { get; } = Path.Combine(RepoRoot, "002_JALTENIAUpdateClientService/bin", s_buildDir, "net10.0/JALTENIA.UpdateClient.dll");
+    public static string ServiceDll { get; } = Path.Combine(RepoRoot, "JALTENIA.UpdateClient.Service/bin", s_buildDir, "net10.0/JALTENIA.UpdateClient.dll");
     public static string StubServersDll { get; } = Path.Combine(RepoRoot, "stubs/Servers/bin", s_buildDir, "net10.0/StubServers.dll");
 
     private readonly Process _process;
